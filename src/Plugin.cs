@@ -61,7 +61,7 @@ namespace UltraSlop
                 {
                     try
                     {
-                        _harmony.PatchAll(type);
+                        _harmony.CreateClassProcessor(type).Patch();
                         patchClassCount++;
                     }
                     catch (Exception ex)
@@ -93,7 +93,7 @@ namespace UltraSlop
             MushroomSpeedManager.Instance?.ResetBoost();
             LidarHighlight.ClearAll();
             LidarChallengeEffect.Deactivate();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }

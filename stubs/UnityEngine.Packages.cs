@@ -63,3 +63,10 @@ namespace UnityEngine
     }
     public class CanvasRenderer : Component { }
 }
+namespace TMPro
+{
+    public class TMP_Text : UnityEngine.UI.Graphic
+    {
+        public string text;
+    }
+}

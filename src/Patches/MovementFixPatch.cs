@@ -1,6 +1,5 @@
 using HarmonyLib;
 using UltraSlop.Patches;
-using UltraSlop.Resources;
 using UnityEngine;
 
 namespace UltraSlop.Patches

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using UltraSlop.Resources;
 using UnityEngine;
 using UltraSlop;
 

@@ -5,7 +5,6 @@ using System.Reflection.Emit;
 using HarmonyLib;
 using UltraSlop;
 using UltraSlop.Patches;
-using UltraSlop.Challenges;
 using UnityEngine;
 
 namespace UltraSlop.Patches

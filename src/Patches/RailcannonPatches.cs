@@ -1,6 +1,5 @@
 using HarmonyLib;
 using System;
-using UltraSlop.Resources;
 using UnityEngine;
 
 namespace UltraSlop.Patches
