@@ -14,6 +14,8 @@ namespace UltraSlop
     {
         // Default ON: the Lidar arm starts equipped.
         public bool lidarArmEquipped = true;
+        // The custom difficulty was picked on the difficulty screen.
+        public bool ultraslopDifficultyActive;
     }
 
     public static class ModSaveManager
@@ -43,6 +45,17 @@ namespace UltraSlop
             {
                 if (Data.lidarArmEquipped == value) return;
                 Data.lidarArmEquipped = value;
+                Save();
+            }
+        }
+
+        public static bool UltraslopDifficultyActive
+        {
+            get => Data.ultraslopDifficultyActive;
+            set
+            {
+                if (Data.ultraslopDifficultyActive == value) return;
+                Data.ultraslopDifficultyActive = value;
                 Save();
             }
         }

@@ -187,6 +187,17 @@ namespace UltraSlop
         public static BoolField StrayMauriceAttack { get; private set; }
         public static IntField StrayBurstCount { get; private set; }
         public static FloatField StrayBurstInterval { get; private set; }
+        // Boss reworks and blood overcharge: read by their patches, which treat an entry left
+        // unset (null) as the rework's default.
+        public static BoolField V2ReworkEnabled { get; private set; }
+        public static BoolField GabrielReworkExtra { get; private set; }
+        public static BoolField GabrielArenaCross { get; private set; }
+        public static BoolField GabrielSecondFiveSwords { get; private set; }
+        public static BoolField PrimeReworkExtra { get; private set; }
+        public static BoolField PrimeOppositeTeleport { get; private set; }
+        public static BoolField PrimeHookBreak { get; private set; }
+        public static BoolField BloodOverchargeEnabled { get; private set; }
+        public static FloatField BloodOverchargeMultiplier { get; private set; }
         public static BoolField SoldierNineSpread { get; private set; }
         public static BoolField StreetcleanerDeathFireRing { get; private set; }
         public static BoolField SchismMauriceBeam { get; private set; }

@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 
 /// <summary>The game's singleton base: Instance is the live component of type T, set in Awake.</summary>
-public class MonoSingleton<T> : MonoBehaviour where T : MonoSingleton<T>
+public partial class MonoSingleton<T> : MonoBehaviour where T : MonoSingleton<T>
 {
     private static T _instance;
     public static T Instance
@@ -22,17 +22,17 @@ public class MonoSingleton<T> : MonoBehaviour where T : MonoSingleton<T>
     protected virtual void Awake() { if (_instance == null) _instance = (T)this; }
 }
 
-public class GunControl : MonoSingleton<GunControl> 
+public partial class GunControl : MonoSingleton<GunControl> 
 {
     public void Start() { }
     public void SwitchWeapon() { }
     public void Update() { }
 }
-public class GunSetter : MonoSingleton<GunSetter> 
+public partial class GunSetter : MonoSingleton<GunSetter> 
 {
     public void ResetWeapons() { }
 }
-public class FistControl : MonoSingleton<FistControl> 
+public partial class FistControl : MonoSingleton<FistControl> 
 {
     public void ArmChange(int orderNum) { }
     public void CheckFist(string name) { }
@@ -42,7 +42,7 @@ public class FistControl : MonoSingleton<FistControl>
     public void Start() { }
     public void Update() { }
 }
-public class NewMovement : MonoSingleton<NewMovement> 
+public partial class NewMovement : MonoSingleton<NewMovement> 
 {
     public void CheckLanding() { }
     public void Dodge() { }
@@ -57,13 +57,13 @@ public class NewMovement : MonoSingleton<NewMovement>
     public void TryStartSlam() { }
     public void Update() { }
 }
-public class EnemyIdentifier : MonoBehaviour 
+public partial class EnemyIdentifier : MonoBehaviour 
 {
     public void DeliverDamage(GameObject target, Vector3 force, Vector3 hitPoint, float multiplier, bool tryForExplode, float critMultiplier = 0f, GameObject sourceWeapon = null, bool ignoreTotalDamageTakenMultiplier = false, bool fromExplosion = false) { }
     public void ProcessDeath(bool fromExplosion = false) { }
     public void Death(bool fromExplosion) { }
 }
-public class ZombieProjectiles : MonoBehaviour 
+public partial class ZombieProjectiles : MonoBehaviour 
 {
     public void CancelAttack() { }
     public void OnGoLimp() { }
@@ -73,80 +73,80 @@ public class ZombieProjectiles : MonoBehaviour
     public void ThrowProjectile() { }
     public void Update() { }
 }
-public class Turret : MonoBehaviour { }
-public class ShopZone : MonoBehaviour 
+public partial class Turret : MonoBehaviour { }
+public partial class ShopZone : MonoBehaviour 
 {
     public void TurnOn() { }
 }
-public class CameraController : MonoSingleton<CameraController> 
+public partial class CameraController : MonoSingleton<CameraController> 
 {
     public void ApplyRotations() { }
     public void Start() { }
 }
-public class CoinTracker : MonoSingleton<CoinTracker> { }
-public class DefaultReferenceManager : MonoSingleton<DefaultReferenceManager> { }
-public class DelayedActivationManager : MonoSingleton<DelayedActivationManager> { }
-public class EndlessGrid : MonoSingleton<EndlessGrid> { }
-public class EnemyTracker : MonoSingleton<EnemyTracker> { }
-public class FireObjectPool : MonoSingleton<FireObjectPool> { }
-public class HookArm : MonoSingleton<HookArm> 
+public partial class CoinTracker : MonoSingleton<CoinTracker> { }
+public partial class DefaultReferenceManager : MonoSingleton<DefaultReferenceManager> { }
+public partial class DelayedActivationManager : MonoSingleton<DelayedActivationManager> { }
+public partial class EndlessGrid : MonoSingleton<EndlessGrid> { }
+public partial class EnemyTracker : MonoSingleton<EnemyTracker> { }
+public partial class FireObjectPool : MonoSingleton<FireObjectPool> { }
+public partial class HookArm : MonoSingleton<HookArm> 
 {
     public void FixedUpdate() { }
     public void Update() { }
 }
-public class HudMessageReceiver : MonoSingleton<HudMessageReceiver> { }
-public class InputManager : MonoSingleton<InputManager> { }
-public class OptionsManager : MonoSingleton<OptionsManager> { }
-public class PlatformerMovement : MonoSingleton<PlatformerMovement> { }
-public class PlayerTracker : MonoSingleton<PlayerTracker> { }
-public class PostProcessV2_Handler : MonoSingleton<PostProcessV2_Handler> 
+public partial class HudMessageReceiver : MonoSingleton<HudMessageReceiver> { }
+public partial class InputManager : MonoSingleton<InputManager> { }
+public partial class OptionsManager : MonoSingleton<OptionsManager> { }
+public partial class PlatformerMovement : MonoSingleton<PlatformerMovement> { }
+public partial class PlayerTracker : MonoSingleton<PlayerTracker> { }
+public partial class PostProcessV2_Handler : MonoSingleton<PostProcessV2_Handler> 
 {
     public void RenderLimboSkyboxes() { }
     public void RenderSkyboxes() { }
     public void RenderSpaceSky() { }
 }
-public class StainVoxelManager : MonoSingleton<StainVoxelManager> { }
-public class StyleHUD : MonoSingleton<StyleHUD> 
+public partial class StainVoxelManager : MonoSingleton<StainVoxelManager> { }
+public partial class StyleHUD : MonoSingleton<StyleHUD> 
 {
     public void Start() { }
 }
-public class TimeController : MonoSingleton<TimeController> { }
-public class WeaponCharges : MonoSingleton<WeaponCharges> 
+public partial class TimeController : MonoSingleton<TimeController> { }
+public partial class WeaponCharges : MonoSingleton<WeaponCharges> 
 {
     public void Update() { }
 }
-public class WeaponHUD : MonoSingleton<WeaponHUD> 
+public partial class WeaponHUD : MonoSingleton<WeaponHUD> 
 {
     public void UpdateImage(Sprite icon, Sprite glowIcon, int variation) { }
 }
-public class SceneHelper : MonoSingleton<SceneHelper> 
+public partial class SceneHelper : MonoSingleton<SceneHelper> 
 {
     public static string CurrentScene = "";
     public static void LoadScene(string sceneName, bool noBlocker = false) { CurrentScene = sceneName; }
     public static void LoadSceneAsync(string sceneName, bool noSplash = false) { CurrentScene = sceneName; }
     public void OnSceneLoaded() { }
 }
-public class PrefsManager : MonoSingleton<PrefsManager> 
+public partial class PrefsManager : MonoSingleton<PrefsManager> 
 {
     public void Initialize() { }
 }
-public class StatsManager : MonoSingleton<StatsManager> 
+public partial class StatsManager : MonoSingleton<StatsManager> 
 {
     public void Awake() { }
     public void GetCheckPoint() { }
     public void Restart() { }
 }
-public class GameStateManager : MonoSingleton<GameStateManager> { }
-public class Bloodsplatter : MonoBehaviour 
+public partial class GameStateManager : MonoSingleton<GameStateManager> { }
+public partial class Bloodsplatter : MonoBehaviour 
 {
     public void Collide(Collider other) { }
 }
-public class CameraFrustumTargeter : MonoBehaviour 
+public partial class CameraFrustumTargeter : MonoBehaviour 
 {
     public void LateUpdate() { }
     public void Update() { }
 }
-public class Coin : MonoBehaviour 
+public partial class Coin : MonoBehaviour 
 {
     public void DelayedReflectRevolver(GameObject beam) { }
     public void GetDeleted() { }
@@ -154,68 +154,68 @@ public class Coin : MonoBehaviour
     public void ReflectRevolver() { }
     public void Start() { }
 }
-public class DifficultySelectButton : MonoBehaviour 
+public partial class DifficultySelectButton : MonoBehaviour 
 {
     public void SetDifficulty() { }
     public void Start() { }
 }
-public class DifficultyTitle : MonoBehaviour 
+public partial class DifficultyTitle : MonoBehaviour 
 {
     public void Check() { }
 }
-public class Drone : MonoBehaviour 
+public partial class Drone : MonoBehaviour 
 {
     public bool CanBeHooked() => true;
     public void Death() { }
     public void Explode() { }
 }
-public class EnemyShotgun : MonoBehaviour 
+public partial class EnemyShotgun : MonoBehaviour 
 {
     public void Fire() { }
 }
-public class Explosion : MonoBehaviour 
+public partial class Explosion : MonoBehaviour 
 {
     public void Start() { }
 }
-public class FinalCyberRank : MonoBehaviour 
+public partial class FinalCyberRank : MonoBehaviour 
 {
     public void GameOver() { }
 }
-public class FinalRank : MonoBehaviour 
+public partial class FinalRank : MonoBehaviour 
 {
     public void SetInfo() { }
 }
-public class Gabriel : MonoBehaviour 
+public partial class Gabriel : MonoBehaviour 
 {
     public void ChooseAttack() { }
     public void ThrowWeapon(GameObject projectile) { }
 }
-public class GabrielSecond : MonoBehaviour 
+public partial class GabrielSecond : MonoBehaviour 
 {
     public void ChooseAttack() { }
 }
-public class Gutterman : MonoBehaviour 
+public partial class Gutterman : MonoBehaviour 
 {
     public void Death() { }
     public void FallOver() { }
     public void Start() { }
 }
-public class HudController : MonoBehaviour 
+public partial class HudController : MonoBehaviour 
 {
     public void UpdateFistIcon(int current) { }
 }
-public class LayerSelect : MonoBehaviour 
+public partial class LayerSelect : MonoBehaviour 
 {
     public void CheckScore() { }
     public void Setup() { }
 }
-public class LevelSelectPanel : MonoBehaviour 
+public partial class LevelSelectPanel : MonoBehaviour 
 {
     public void CheckScore() { }
     public void Setup() { }
 }
-public class Magnet : MonoBehaviour { }
-public class MaliciousFace : MonoBehaviour 
+public partial class Magnet : MonoBehaviour { }
+public partial class MaliciousFace : MonoBehaviour 
 {
     public void BeamChargeUpdate() { }
     public void BeamFire() { }
@@ -225,15 +225,15 @@ public class MaliciousFace : MonoBehaviour
     public void Start() { }
     public void Die(bool fromExplosion) { }
 }
-public class Mannequin : MonoBehaviour 
+public partial class Mannequin : MonoBehaviour 
 {
     public void ShootProjectile() { }
 }
-public class MenuActSelect : MonoBehaviour 
+public partial class MenuActSelect : MonoBehaviour 
 {
     public void OnEnable() { }
 }
-public class Mindflayer : MonoBehaviour 
+public partial class Mindflayer : MonoBehaviour 
 {
     public void DamageEnd() { }
     public void MeleeAttack() { }
@@ -241,28 +241,28 @@ public class Mindflayer : MonoBehaviour
     public void StartBeam() { }
     public void StopBeam() { }
 }
-public class MinosPrime : MonoBehaviour 
+public partial class MinosPrime : MonoBehaviour 
 {
     public void DamageStart() { }
     public void DropAttackActivate() { }
     public void SnakeSwingStart() { }
     public void Teleport(Vector3 teleportTarget) { }
 }
-public class Nail : MonoBehaviour 
+public partial class Nail : MonoBehaviour 
 {
     public void Awake() { }
 }
-public class Nailgun : MonoBehaviour 
+public partial class Nailgun : MonoBehaviour 
 {
     public void Update() { }
 }
-public class Projectile : MonoBehaviour 
+public partial class Projectile : MonoBehaviour 
 {
     public void Awake() { }
     public void Collided(Collider other) { }
     public void Start() { }
 }
-public class Punch : MonoBehaviour 
+public partial class Punch : MonoBehaviour 
 {
     public void ActiveFrame(bool firstFrame) { }
     public void Parry() { }
@@ -272,18 +272,18 @@ public class Punch : MonoBehaviour
     public bool TryParryProjectile(Transform target, bool canProjectileBoost = false) => false;
     public void Parry(bool hook = false, EnemyIdentifier eid = null, string customParryText = "") { }
 }
-public class Railcannon : MonoBehaviour 
+public partial class Railcannon : MonoBehaviour 
 {
     public void OnDisable() { }
     private void Update() { }
 }
-public class Revolver : MonoBehaviour 
+public partial class Revolver : MonoBehaviour 
 {
     public void Shoot(int shotType) { }
     public void ThrowCoin() { }
     public void Update() { }
 }
-public class RevolverBeam : MonoBehaviour 
+public partial class RevolverBeam : MonoBehaviour 
 {
     public void ExecuteHits(PhysicsCastResult currentHit) { }
     public void HitSomething(PhysicsCastResult hit) { }
@@ -293,29 +293,29 @@ public class RevolverBeam : MonoBehaviour
     public void Shoot() { }
     public void Start() { }
 }
-public class RocketLauncher : MonoBehaviour 
+public partial class RocketLauncher : MonoBehaviour 
 {
     public void Shoot() { }
     public void ShootCannonball() { }
 }
-public class Shotgun : MonoBehaviour 
+public partial class Shotgun : MonoBehaviour 
 {
     public void Update() { }
 }
-public class ShotgunHammer : MonoBehaviour 
+public partial class ShotgunHammer : MonoBehaviour 
 {
     public void DeliverDamage() { }
     public void Impact() { }
     public void Update() { }
 }
-public class SisyphusPrime : MonoBehaviour 
+public partial class SisyphusPrime : MonoBehaviour 
 {
     public void ClapStart() { }
     public void ExplodeAttack() { }
     public void PickAnyAttack() { }
     public void Teleport(Vector3 teleportTarget, Vector3 startPos) { }
 }
-public class SpiderBody : MonoBehaviour 
+public partial class SpiderBody : MonoBehaviour 
 {
     public void BeamChargeUpdate() { }
     public void BeamFire() { }
@@ -325,7 +325,7 @@ public class SpiderBody : MonoBehaviour
     public void ShootProj() { }
     public void Start() { }
 }
-public class StatueBoss : MonoBehaviour 
+public partial class StatueBoss : MonoBehaviour 
 {
     public void Dash() { }
     public void StopAction() { }
@@ -333,12 +333,12 @@ public class StatueBoss : MonoBehaviour
     public void Tackle() { }
     public void Throw() { }
 }
-public class Streetcleaner : MonoBehaviour 
+public partial class Streetcleaner : MonoBehaviour 
 {
     public void CanisterExplosion() { }
     public void OnGoLimp() { }
 }
-public class SwordsMachine : MonoBehaviour 
+public partial class SwordsMachine : MonoBehaviour 
 {
     public void CancelShotgunShot() { }
     public void Enrage() { }
@@ -347,38 +347,38 @@ public class SwordsMachine : MonoBehaviour
     public void StopAction() { }
     public void UnEnrage() { }
 }
-public class V2 : MonoBehaviour 
+public partial class V2 : MonoBehaviour 
 {
     public void Slide() { }
     public void Start() { }
 }
-public class Vacuum : MonoBehaviour { }
-public class VirtueInsignia : MonoBehaviour 
+public partial class Vacuum : MonoBehaviour { }
+public partial class VirtueInsignia : MonoBehaviour 
 {
     public void Explode() { }
     public void OnTriggerEnter(Collider other) { }
     public void Start() { }
 }
-public class Washer : MonoBehaviour { }
-public class WeaponIcon : MonoBehaviour 
+public partial class Washer : MonoBehaviour { }
+public partial class WeaponIcon : MonoBehaviour 
 {
     public void UpdateIcon() { }
 }
 public enum HookState { Ready, Throwing, Caught, Pulling }
-public class EnemyTarget { }
-public class Vision { }
-public class VisionQuery { }
-public struct PhysicsCastResult { }
-public static class GameProgressSaver 
+public partial class EnemyTarget { }
+public partial struct PhysicsCastResult { }
+public static partial class GameProgressSaver 
 {
     public static int GetProgress(int difficulty) => 0;
 }
 namespace ULTRAKILL.Enemy
 {
-    public struct TargetData { }
+    public partial struct TargetData { }
+    public partial class Vision { }
+    public partial class VisionQuery { }
 }
 /// <summary>The game's wrapper around an input action: the value and this frame's press state.</summary>
-public class InputActionState
+public partial class InputActionState
 {
     public InputAction Action;
     public object Value;

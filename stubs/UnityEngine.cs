@@ -73,12 +73,17 @@ namespace UnityEngine
             EngineLoop.AllObjects<Object>().Where(type.IsInstanceOfType).ToArray();
     }
 
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+    }
     public class GameObject : Object
     {
         internal readonly List<Component> _components = new List<Component>();
         private bool _activeSelf = true;
         public Transform transform { get; }
         public int layer { get; set; }
+        public bool isStatic { get; set; }
         public string tag { get; set; } = "Untagged";
         public GameObject gameObject => this;
         public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
