@@ -51,7 +51,7 @@ namespace UltraSlop
             audioSource.loop = true;
             audioSource.spatialBlend = 0f;
             audioSource.volume = 0.75f;
-            audioSource.clip = CleaningAudioHelper.GetOrCreateClip("water", 1.5f, 220f, loop: true);
+            audioSource.clip = CleaningAudioHelper.GetOrCreateClip("water", 1.5f, 220f, isLoop: true);
 
             ParticleSystem particleSystem = sprayObj.AddComponent<ParticleSystem>();
             ParticleSystem.MainModule m = particleSystem.main;

@@ -1514,7 +1514,7 @@ namespace UltraSlop
             // Resets all four upgrades with a refund.
             LidarResetUpgrades.onClick += () =>
             {
-                LidarUpgradeManager.ResetUpgrades(refund: true);
+                LidarUpgradeManager.ResetUpgrades(refundMoney: true);
             };
 
             // First label pass. Language already exists at this point because it is created at the

@@ -9,7 +9,7 @@ using UnityEngine.UI;
 
 public enum EnemyType
 {
-    Cerberus, Drone, Hideous, Mindflayer, Streetcleaner, Swordsmachine, V2, Virtue, MaliciousFace, Stray,
+    Cerberus, Drone, Hideous_Mass, Mindflayer, Streetcleaner, Swordsmachine, V2, Virtue, MaliciousFace, Stray,
     Schism, Soldier, Stalker, Gabriel, GabrielSecond, Gutterman, Guttertank, Mannequin, MinosPrime,
     SisyphusPrime, V2Second
 }
@@ -62,7 +62,6 @@ public partial class GunControl
 public partial class GunSetter
 {
     public AssetReference[] revolverRicochet, revolverTwirl, shotgunGrenade, nailMagnet;
-    public void ResetWeapons(bool firstTime) => ResetWeapons();
 }
 public partial class FistControl
 {
@@ -73,7 +72,6 @@ public partial class FistControl
     public GameObject currentArmObject;
     public Punch currentPunch;
     public AssetReference blueArm, redArm;
-    public void ForceArm(int varNum, bool animation) => ForceArm(varNum);
     public void UpdateFistIcon() { }
     public void YesFist() { activated = true; }
 }
@@ -90,7 +88,7 @@ public partial class NewMovement
     public UIFlash hpFlash;
     public Grenade ridingRocket;
     public GroundCheck slopeCheck;
-    public void GetHealth(int health, bool silent, bool fromExplosion = false, bool bloodsplatter = true) { if (!dead) hp = Math.Min(100, hp + health); }
+    public void GetHealth(int health, bool silent = false, bool fromExplosion = false, bool bloodsplatter = true) { if (!dead) hp = Math.Min(100, hp + health); }
     public void FakeHurt(bool silent = false) { }
     public void FullStamina() { boostCharge = 300f; }
     public void LaunchFromPoint(Vector3 position, float strength, float maxDistance = 1f) { }
@@ -152,7 +150,8 @@ public partial class Drone
 }
 public partial class EnemyShotgun
 {
-    public GameObject bullet, shootSound;
+    public GameObject bullet;
+    public AudioClip shootSound;
     public Transform shootPoint;
 }
 public partial class EnemyTarget
@@ -229,7 +228,8 @@ public partial class InputManager
 /// <summary>The game's player input: the actions it reads each frame.</summary>
 public class PlayerInput
 {
-    public InputActionState Fire1 = new InputActionState(), Fire2 = new InputActionState();
+    public InputActionState Fire1 = new InputActionState(), Fire2 = new InputActionState(), Move = new InputActionState(), Look = new InputActionState(),
+        Jump = new InputActionState(), Slide = new InputActionState(), Punch = new InputActionState(), NextVariation = new InputActionState();
     public InputActions Actions = new InputActions();
 }
 public class InputActions
@@ -275,7 +275,7 @@ public partial class SpiderBody
 }
 public partial class Mannequin
 {
-    public GameObject projectile;
+    public Projectile projectile;
     public EnemyTarget shootTarget;
 }
 public partial class MenuActSelect
@@ -322,6 +322,7 @@ public partial class Punch
     public bool alreadyHitCoin, hitSomething, parriedSomething;
     public Animator anim;
     public FistType type;
+    public InputActionButton heldAction;
 }
 public partial class Railcannon
 {
@@ -359,7 +360,7 @@ public partial class RocketLauncher
 }
 public partial class SceneHelper
 {
-    public void CreateEnviroGibs(PhysicsCastResult hit, int amount = 3, float sizeMultiplier = 1f) { }
+    public void CreateEnviroGibs(RaycastHit hit, int amount = 3, float sizeMultiplier = 1f) { }
     public static bool IsStaticEnvironment(Collider col) => col != null && col.gameObject.isStatic;
 }
 public partial class ShopZone { public Canvas tipOfTheDay; }
@@ -433,12 +434,14 @@ public partial struct PhysicsCastResult
 }
 public class WeaponDescriptor : ScriptableObject
 {
+    public string weaponName;
     public Sprite icon, glowIcon;
     public WeaponVariant variationColor;
 }
 public class GroundCheck : MonoBehaviour
 {
     public bool onGround, heavyFall;
+    public List<Collider> cols = new List<Collider>();
     public int forcedOff;
     public void StopForceOff() { forcedOff = 0; }
 }
@@ -490,14 +493,60 @@ public class GoreZone : MonoBehaviour
     public static GoreZone ResolveGoreZone(Transform tf) => tf != null ? tf.GetComponentInParent<GoreZone>() : null;
 }
 public class GameProgressMoneyAndGear { public int money, arm3; }
-public class WeaponIdentifier : MonoBehaviour { }
+public class WeaponIdentifier : MonoBehaviour { public float delay; }
 public class ShopMother : MonoBehaviour { }
-public class TimeBomb : MonoBehaviour { }
+public class TimeBomb : MonoBehaviour
+{
+    public float timer;
+    public bool dontExplode;
+}
 public class FixedJoint : Component { public Rigidbody connectedBody; }
 public struct PortalTraversalV2 { }
+/// <summary>The game's portal-aware raycast; with no portals in the stand-in it is a plain raycast.</summary>
+public static class PortalPhysicsV2
+{
+    public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, ref PhysicsCastResult hitInfo, ref PortalTraversalV2[] portalTraversals, ref Vector3 endPoint, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+    {
+        portalTraversals = new PortalTraversalV2[0];
+        bool hit = Physics.Raycast(origin, direction, out RaycastHit h, maxDistance, layerMask, q);
+        hitInfo = hit ? PhysicsCastResult.FromRaycastHit(h) : default;
+        endPoint = hit ? h.point : origin + direction.normalized * maxDistance;
+        return hit;
+    }
+}
+/// <summary>The game's extensions: loading an addressable prefab, and tracked one-shot sounds.</summary>
+public static class AddressableExtensions
+{
+    public static GameObject ToAsset(this AssetReference reference) =>
+        UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>(reference.AssetGUID).WaitForCompletion();
+}
+public static class AudioSourceExtensions
+{
+    public static void PlayOneShot(this AudioSource source, AudioClip clip, bool tracked) => source.PlayOneShot(clip);
+}
 namespace ULTRAKILL.Enemy
 {
     public class TargetHandle { public EnemyTarget target; }
     public struct TargetDataRef { public EnemyTarget target; }
+    /// <summary>What an enemy or coin can see from its source point: here, the nearest live enemy.</summary>
+    public partial class Vision
+    {
+        public Vector3 sourcePos;
+        public void UpdateSourcePos(Vector3 pos) { sourcePos = pos; }
+        public bool TrySee(VisionQuery query, ref TargetDataRef result)
+        {
+            EnemyIdentifier best = null;
+            float bestDist = query != null ? query.maxDistance : float.MaxValue;
+            foreach (EnemyIdentifier eid in EnemyTracker.Instance != null ? EnemyTracker.Instance.GetCurrentEnemies() : new List<EnemyIdentifier>())
+            {
+                float d = Vector3.Distance(sourcePos, eid.transform.position);
+                if (d <= bestDist) { best = eid; bestDist = d; }
+            }
+            if (best == null) return false;
+            result.target = new EnemyTarget(best.transform);
+            return true;
+        }
+    }
+    public partial class VisionQuery { public float maxDistance = float.MaxValue; }
     public partial struct TargetData { public EnemyTarget target; }
 }

@@ -30,13 +30,13 @@ public partial class GunControl : MonoSingleton<GunControl>
 }
 public partial class GunSetter : MonoSingleton<GunSetter> 
 {
-    public void ResetWeapons() { }
+    public void ResetWeapons(bool firstTime = false) { }
 }
 public partial class FistControl : MonoSingleton<FistControl> 
 {
     public void ArmChange(int orderNum) { }
     public void CheckFist(string name) { }
-    public void ForceArm(int varNum) { }
+    public bool ForceArm(int varNum, bool animation = false) => true;
     public void ResetFists() { }
     public void ScrollArm() { }
     public void Start() { }
@@ -47,7 +47,6 @@ public partial class NewMovement : MonoSingleton<NewMovement>
     public void CheckLanding() { }
     public void Dodge() { }
     public void FixedUpdate() { }
-    public void GetHealth(int health) { }
     public void GetHurt(int damage, bool invincible, float scoreLossMultiplier = 1f, bool explosion = false, bool instablack = false, float hardDamageMultiplier = 0.35f, bool ignoreInvincibility = false) { }
     public void Jump() { }
     public void LandingImpact() { }

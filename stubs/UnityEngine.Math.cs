@@ -357,6 +357,8 @@ namespace UnityEngine
         public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
         public Vector2 center => new Vector2(x + width / 2, y + height / 2);
         public Vector2 size => new Vector2(width, height);
+        public float xMax => x + width;
+        public float yMax => y + height;
         public bool Contains(Vector2 p) => p.x >= x && p.x < x + width && p.y >= y && p.y < y + height;
     }
 

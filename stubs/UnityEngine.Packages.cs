@@ -11,6 +11,14 @@ namespace UnityEngine.AddressableAssets
         public string AssetGUID { get; }
         public AssetReference() { }
         public AssetReference(string guid) { AssetGUID = guid; }
+        public bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(AssetGUID);
+    }
+    /// <summary>Assets by key: what a test or the example registers, or nothing (a null result).</summary>
+    public static class Addressables
+    {
+        public static readonly Dictionary<string, Object> Assets = new Dictionary<string, Object>();
+        public static ResourceManagement.AsyncOperations.AsyncOperationHandle<T> LoadAssetAsync<T>(object key) where T : Object =>
+            new ResourceManagement.AsyncOperations.AsyncOperationHandle<T>(key != null && Assets.TryGetValue(key.ToString(), out Object a) ? a as T : null);
     }
 }
 namespace UnityEngine.AddressableAssets.ResourceLocators
@@ -20,6 +28,13 @@ namespace UnityEngine.AddressableAssets.ResourceLocators
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
     public enum AsyncOperationStatus { None, Succeeded, Failed }
+    public struct AsyncOperationHandle<T>
+    {
+        public T Result { get; }
+        public AsyncOperationStatus Status => Result != null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
+        public AsyncOperationHandle(T result) { Result = result; }
+        public T WaitForCompletion() => Result;
+    }
 }
 namespace UnityEngine.UI
 {
@@ -35,6 +50,16 @@ namespace UnityEngine.UI
         public bool preserveAspect { get; set; }
         public float fillAmount { get; set; } = 1f;
     }
+    public class Button : EventSystems.UIBehaviour
+    {
+        public bool interactable { get; set; } = true;
+    }
+    public class LayoutGroup : EventSystems.UIBehaviour { }
+    public class ContentSizeFitter : EventSystems.UIBehaviour { }
+    public static class LayoutRebuilder
+    {
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+    }
     public class Text : Graphic
     {
         public string text { get; set; }
@@ -44,6 +69,11 @@ namespace UnityEngine.UI
 namespace UnityEngine.EventSystems
 {
     public class UIBehaviour : MonoBehaviour { }
+    public class EventTrigger : MonoBehaviour
+    {
+        public class Entry { }
+        public List<Entry> triggers { get; set; } = new List<Entry>();
+    }
 }
 namespace UnityEngine.InputSystem
 {

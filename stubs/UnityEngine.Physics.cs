@@ -26,6 +26,7 @@ namespace UnityEngine
         public PhysicMaterial material { get; set; }
         public PhysicMaterial sharedMaterial { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Physics.Cast(this, ray.origin, ray.direction.normalized, 0f, maxDistance, out hitInfo);
         internal virtual float Radius => 0.5f * MaxScale;
         internal float MaxScale { get { Vector3 s = transform.lossyScale; return Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))); } }
         internal virtual Vector3 Center => transform.position;
@@ -163,7 +164,7 @@ namespace UnityEngine
             EngineLoop.AllObjects<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0 && (!c.isTrigger || q == QueryTriggerInteraction.Collide));
 
         // Sphere-vs-ray: the distance along the ray where a sphere of radius r, swept, first touches c.
-        private static bool Cast(Collider c, Vector3 origin, Vector3 dir, float r, float maxDistance, out RaycastHit hit)
+        internal static bool Cast(Collider c, Vector3 origin, Vector3 dir, float r, float maxDistance, out RaycastHit hit)
         {
             hit = default;
             Vector3 oc = origin - c.Center;

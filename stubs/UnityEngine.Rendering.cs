@@ -32,6 +32,7 @@ namespace UnityEngine
         private readonly HashSet<string> _keywords = new HashSet<string>();
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = -1;
+        public bool doubleSidedGI { get; set; }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
@@ -92,6 +93,7 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height) { }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = c; }
+        public Color GetPixelBilinear(float u, float v) => GetPixel(Mathf.RoundToInt(u * (width - 1)), Mathf.RoundToInt(v * (height - 1)));
         public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
         public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
@@ -131,6 +133,11 @@ namespace UnityEngine
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => triangles = indices;
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => triangles = indices.ToArray();
+        public int subMeshCount { get => _submeshes.Count; set { while (_submeshes.Count < value) _submeshes.Add(new int[0]); if (_submeshes.Count > value) _submeshes.RemoveRange(value, _submeshes.Count - value); } }
+        private readonly List<int[]> _submeshes = new List<int[]> { new int[0] };
+        public void SetTriangles(int[] tris, int submesh) { if (submesh >= subMeshCount) subMeshCount = submesh + 1; _submeshes[submesh] = tris; triangles = _submeshes.SelectMany(t => t).ToArray(); }
+        public void SetTriangles(List<int> tris, int submesh) => SetTriangles(tris.ToArray(), submesh);
+        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
         public void RecalculateNormals() { }
         public void RecalculateBounds()
         {
@@ -177,6 +184,7 @@ namespace UnityEngine
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
+        public int sortingLayerID { get; set; }
     }
     public class MeshFilter : Component
     {
@@ -196,11 +204,14 @@ namespace UnityEngine
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
         public LineTextureMode textureMode { get; set; }
+        public LineAlignment alignment { get; set; }
+        public Gradient colorGradient { get; set; } = new Gradient();
         public void SetPosition(int i, Vector3 p) => _positions[i] = p;
         public Vector3 GetPosition(int i) => _positions[i];
         public void SetPositions(Vector3[] p) { positionCount = p.Length; Array.Copy(p, _positions, p.Length); }
     }
     public enum LineTextureMode { Stretch, Tile }
+    public enum LineAlignment { View, TransformZ }
     public class TrailRenderer : Renderer
     {
         public float time { get; set; } = 5f;
@@ -224,6 +235,7 @@ namespace UnityEngine
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
+        public int cullingMask { get; set; } = -1;
     }
 
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -238,6 +250,7 @@ namespace UnityEngine
         public float depth { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; }
+        public void CopyFrom(Camera other) { fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; cullingMask = other.cullingMask; depth = other.depth; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; transform.position = other.transform.position; transform.rotation = other.transform.rotation; }
         public RenderTexture targetTexture { get; set; }
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
@@ -509,6 +522,14 @@ namespace UnityEngine
             public float strength { get; set; }
             public float dampen { get; set; }
             public float bounce { get; set; }
+            public float orbitalY { get; set; }
+        }
+        public class CollisionModule : ToggleModule
+        {
+            public ParticleSystemCollisionType type { get; set; }
+            public LayerMask collidesWith { get; set; } = -1;
+            public float lifetimeLoss { get; set; }
+            public bool sendCollisionMessages { get; set; }
         }
         public MainModule main { get; } = new MainModule();
         public EmissionModule emission { get; } = new EmissionModule();
@@ -517,7 +538,7 @@ namespace UnityEngine
         public ToggleModule sizeOverLifetime { get; } = new ToggleModule();
         public ToggleModule velocityOverLifetime { get; } = new ToggleModule();
         public ToggleModule noise { get; } = new ToggleModule();
-        public ToggleModule collision { get; } = new ToggleModule();
+        public CollisionModule collision { get; } = new CollisionModule();
         public ToggleModule subEmitters { get; } = new ToggleModule();
         public ToggleModule lights { get; } = new ToggleModule();
         public ToggleModule trails { get; } = new ToggleModule();
@@ -539,6 +560,8 @@ namespace UnityEngine
         public void SetParticles(Particle[] particles) => particleCount = particles.Length;
         public void Simulate(float t) { }
     }
+    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
+    public enum ParticleSystemCollisionType { Planes, World }
     public class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode { get; set; }
@@ -546,6 +569,7 @@ namespace UnityEngine
         public Material trailMaterial { get; set; }
         public float minParticleSize { get; set; }
         public float maxParticleSize { get; set; } = 0.5f;
+        public ParticleSystemRenderSpace alignment { get; set; }
     }
 
     public class GUIStyle
@@ -637,6 +661,7 @@ namespace UnityEngine.Audio
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum CullMode { Off, Front, Back }
     public enum IndexFormat { UInt16, UInt32 }
     public enum CameraEvent { BeforeDepthTexture, AfterDepthTexture, BeforeForwardOpaque = 4, AfterForwardOpaque = 5, BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha, BeforeImageEffects, AfterImageEffects, AfterEverything }
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }

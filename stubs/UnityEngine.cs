@@ -10,7 +10,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 52, HideAndDontSave = 61, DontSaveInEditor = 4, DontSaveInBuild = 16 }
 
     public class Object
     {
@@ -223,6 +223,7 @@ namespace UnityEngine
         internal MonoBehaviour Owner;
         internal object Waiting;
         internal bool Done;
+        internal string Method;
     }
 
     public class YieldInstruction { }
@@ -259,8 +260,9 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in EngineLoop.Coroutines.Where(c => c.Owner == this && c.Frames.Contains(routine))) c.Done = true; }
         public void StopAllCoroutines() { foreach (var c in EngineLoop.Coroutines.Where(c => c.Owner == this)) c.Done = true; }
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
+        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time)).Method = methodName;
         public void CancelInvoke() => StopAllCoroutines();
+        public void CancelInvoke(string methodName) { foreach (var c in EngineLoop.Coroutines.Where(c => c.Owner == this && c.Method == methodName)) c.Done = true; }
         public bool IsInvoking(string methodName) => EngineLoop.Coroutines.Any(c => c.Owner == this && !c.Done);
         private IEnumerator InvokeLater(string methodName, float time)
         {

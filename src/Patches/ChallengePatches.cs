@@ -147,7 +147,7 @@ namespace UltraSlop.Patches
                 // Runs after the game records the checkpoint. Cleaner mode is left silently and
                 // mod enemies are cleared, so neither carries over to the saved state.
                 CoinTossTracker.OnCheckpointSaved();
-                CleanerModeManager.ExitCleanerMode(silent: true);
+                CleanerModeManager.ExitCleanerMode(force: true);
                 ModEnemyTracker.ClearAllModEnemies();
             }
             catch (System.Exception ex)
@@ -168,7 +168,7 @@ namespace UltraSlop.Patches
                 // Restart runs a fuller reset than a checkpoint save. It clears ankle sprain, trip
                 // and Lidar state, and forces the player back to a live state.
                 CoinTossTracker.OnCheckpointRespawn();
-                CleanerModeManager.ExitCleanerMode(silent: true);
+                CleanerModeManager.ExitCleanerMode(force: true);
                 ModEnemyTracker.ClearAllModEnemies();
                 ModEnemyTracker.ClearAllModEnemies();
 
@@ -254,7 +254,7 @@ namespace UltraSlop.Patches
             try
             {
                 CoinTossTracker.Reset();
-                CleanerModeManager.ExitCleanerMode(silent: true);
+                CleanerModeManager.ExitCleanerMode(force: true);
                 ModEnemyTracker.ClearAllModEnemies();
                 ModEnemyTracker.ClearAllModEnemies();
             }
@@ -309,7 +309,7 @@ namespace UltraSlop.Patches
                 }
 
                 MushroomSpeedManager.Instance?.ResetBoost();
-                CleanerModeManager.ExitCleanerMode(silent: true);
+                CleanerModeManager.ExitCleanerMode(force: true);
                 ModEnemyTracker.ClearAllModEnemies();
 
                 try
@@ -384,7 +384,7 @@ namespace UltraSlop.Patches
                 }
 
                 MushroomSpeedManager.Instance?.ResetBoost();
-                CleanerModeManager.ExitCleanerMode(silent: true);
+                CleanerModeManager.ExitCleanerMode(force: true);
                 ModEnemyTracker.ClearAllModEnemies();
 
                 try

@@ -97,7 +97,8 @@ namespace UltraSlop.Patches
                     // struck.
                     vision.UpdateSourcePos(hitPoint);
 
-                    if (vision.TrySee(coinQuery, out ULTRAKILL.Enemy.TargetDataRef result) &&
+                    ULTRAKILL.Enemy.TargetDataRef result = default;
+                    if (vision.TrySee(coinQuery, ref result) &&
                         result.target != null && result.target.GameObject != null)
                     {
                         Coin nextCoin = result.target.GameObject.GetComponent<Coin>();
