@@ -492,6 +492,7 @@ public class GoreZone : MonoBehaviour
 {
     public static GoreZone ResolveGoreZone(Transform tf) => tf != null ? tf.GetComponentInParent<GoreZone>() : null;
 }
+[Serializable]
 public class GameProgressMoneyAndGear { public int money, arm3; }
 public class WeaponIdentifier : MonoBehaviour { public float delay; }
 public class ShopMother : MonoBehaviour { }
