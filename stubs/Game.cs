@@ -220,7 +220,7 @@ public partial class MaliciousFace : MonoBehaviour
     public void BeamFire() { }
     public void ChargeBeam() { }
     public void OnParry() { }
-    public void ShootProj() { }
+    public void ShootProj(ULTRAKILL.Enemy.TargetData target) { }
     public void Start() { }
     public void Die(bool fromExplosion) { }
 }
@@ -264,7 +264,6 @@ public partial class Projectile : MonoBehaviour
 public partial class Punch : MonoBehaviour 
 {
     public void ActiveFrame(bool firstFrame) { }
-    public void Parry() { }
     public void ParryProjectile(Projectile proj) { }
     public void PunchStart() { }
     public void PunchSuccess(Vector3 point, Transform target) { }
@@ -381,7 +380,7 @@ public partial class InputActionState
 {
     public InputAction Action;
     public object Value;
-    public bool IsPressed;
-    public bool WasPerformedThisFrame;
+    public bool IsPressed { get; set; }
+    public bool WasPerformedThisFrame { get; set; }
     public T ReadValue<T>() where T : struct => Value is T v ? v : default;
 }
