@@ -11,11 +11,15 @@ using Xunit;
 
 namespace UltraSlop.Tests
 {
-    /// <summary>The plug-in started once, as the loader does, for every test.</summary>
+    /// <summary>The plug-in started once, as the loader does, for every test class.</summary>
     public class StartedPlugin
     {
+        private static bool _started;
+
         public StartedPlugin()
         {
+            if (_started) return;
+            _started = true;
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "UltraSlopTests", Path.GetRandomFileName());
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             EngineLoop.Step();
