@@ -4,7 +4,8 @@ using Xunit;
 
 namespace UltraSlop.Tests
 {
-    public class ManagerTests : IClassFixture<StartedPlugin>
+    [Collection("Started plug-in")]
+    public class ManagerTests
     {
         [Fact]
         public void Trip_PuffsInvertInputAndWearOff_AlcoholRefusesWhenFull()

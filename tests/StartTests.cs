@@ -11,22 +11,22 @@ using Xunit;
 
 namespace UltraSlop.Tests
 {
-    /// <summary>The plug-in started once, as the loader does, for every test class.</summary>
+    /// <summary>The plug-in started once, as the loader does, for all tests.</summary>
     public class StartedPlugin
     {
-        private static bool _started;
-
         public StartedPlugin()
         {
-            if (_started) return;
-            _started = true;
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "UltraSlopTests", Path.GetRandomFileName());
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             EngineLoop.Step();
         }
     }
 
-    public class StartTests : IClassFixture<StartedPlugin>
+    [CollectionDefinition("Started plug-in")]
+    public class StartedPluginCollection : ICollectionFixture<StartedPlugin> { }
+
+    [Collection("Started plug-in")]
+    public class StartTests
     {
         [Fact]
         public void Start_AppliesEveryPatchClass()
