@@ -110,3 +110,10 @@ public partial class ZombieProjectiles
     private GameObject currentProjectile;
     private ULTRAKILL.Enemy.TargetHandle targetHandle;
 }
+public partial class RocketLauncher
+{
+    private float cooldown;
+    private float cbCharge;
+    private AudioSource aud;
+    private AudioSource chargeSound;
+}

@@ -210,8 +210,10 @@ public partial class LayerSelect : MonoBehaviour
 }
 public partial class LevelSelectPanel : MonoBehaviour 
 {
+    /// <summary>Set by Setup, as the game does: a level past the saved progress is locked.</summary>
+    public bool locked;
     public void CheckScore() { }
-    public void Setup() { }
+    public void Setup() { locked = levelNumber > GameProgressSaver.GetProgress(0); }
 }
 public partial class Magnet : MonoBehaviour { }
 public partial class MaliciousFace : MonoBehaviour 
