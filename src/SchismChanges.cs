@@ -657,6 +657,22 @@ namespace UltraSlop
         }
     }
 
+    /// <summary>Marks a soldier while the whiplash holds it, for PunchSuccessSoldierPatch.</summary>
+    [HarmonyPatch(typeof(HookArm), "FixedUpdate")]
+    public static class SoldierWhiplashCatchPatch
+    {
+        private static readonly AccessTools.FieldRef<HookArm, EnemyIdentifier> CaughtEidRef =
+            AccessTools.FieldRefAccess<HookArm, EnemyIdentifier>("caughtEid");
+
+        [HarmonyPostfix]
+        public static void Postfix(HookArm __instance)
+        {
+            if (__instance == null || (__instance.state != HookState.Caught && __instance.state != HookState.Pulling)) return;
+            EnemyIdentifier eid = CaughtEidRef(__instance);
+            if (eid != null && eid.enemyType == EnemyType.Soldier) SoldierWhiplashTracker.RegisterWhiplash(eid);
+        }
+    }
+
     public static class StrayFastAttackHelper
     {
         /// <summary>

@@ -116,8 +116,8 @@ public partial class CameraController
 }
 public partial class CameraFrustumTargeter
 {
-    public bool IsAutoAimed;
-    public Collider CurrentTarget;
+    public bool IsAutoAimed { get; set; }
+    public Collider CurrentTarget { get; set; }
 }
 public partial class Coin
 {

@@ -18,6 +18,12 @@ public partial class DifficultyTitle
 {
     private TMP_Text txt2;
 }
+public partial class FistControl
+{
+    private System.Collections.Generic.List<GameObject> spawnedArms = new System.Collections.Generic.List<GameObject>();
+    private System.Collections.Generic.List<int> spawnedArmNums = new System.Collections.Generic.List<int>();
+    private int currentVarNum;
+}
 public partial class HookArm
 {
     private EnemyIdentifier caughtEid;

@@ -58,7 +58,7 @@ public partial class NewMovement : MonoSingleton<NewMovement>
 }
 public partial class EnemyIdentifier : MonoBehaviour 
 {
-    public void DeliverDamage(GameObject target, Vector3 force, Vector3 hitPoint, float multiplier, bool tryForExplode, float critMultiplier = 0f, GameObject sourceWeapon = null, bool ignoreTotalDamageTakenMultiplier = false, bool fromExplosion = false) { }
+    public void DeliverDamage(GameObject target, Vector3 force, Vector3 hitPoint, float multiplier, bool tryForExplode, float critMultiplier = 0f, GameObject sourceWeapon = null, bool ignoreTotalDamageTakenMultiplier = false, bool fromExplosion = false) { if (!dead) SimpleDamage(multiplier); }
     public void ProcessDeath(bool fromExplosion = false) { }
     public void Death(bool fromExplosion) { }
 }

@@ -367,15 +367,18 @@ namespace UnityEngine
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        // The stand-in names its layers as the code first asks for them; "Default" is layer 0.
-        private static readonly System.Collections.Generic.List<string> Names = new System.Collections.Generic.List<string> { "Default" };
+        // The stand-in's named layers match the game's masks (LayerMaskDefaults): environment on 8
+        // and 24, enemy limbs and bodies on 10 and 11. Other names take a free layer when first asked for.
+        private static readonly string[] Names = { "Default", null, null, null, null, null, null, null, "Environment", null, "Limb", "Enemy",
+            null, null, null, null, null, null, null, null, null, null, null, null, "Outdoors", null, null, null, null, null, null, null };
         public static int NameToLayer(string name)
         {
             if (string.IsNullOrEmpty(name)) return -1;
-            if (!Names.Contains(name) && Names.Count < 32) Names.Add(name);
-            return Names.IndexOf(name);
+            int layer = System.Array.IndexOf(Names, name);
+            if (layer < 0 && (layer = System.Array.IndexOf(Names, null)) >= 0) Names[layer] = name;
+            return layer;
         }
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Count ? Names[layer] : "";
+        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] ?? "" : "";
         public static int GetMask(params string[] names)
         {
             int mask = 0;

@@ -194,7 +194,8 @@ namespace UnityEngine
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
-            RaycastHit[] hits = SphereCastAll(origin, radius, direction, maxDistance, layerMask, q);
+            // As in Unity, the single casts skip a collider the cast starts inside (distance 0).
+            RaycastHit[] hits = SphereCastAll(origin, radius, direction, maxDistance, layerMask, q).Where(h => h.distance > 0f).ToArray();
             hitInfo = hits.FirstOrDefault();
             return hits.Length > 0;
         }

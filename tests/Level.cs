@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Logging;
 using UnityEngine;
 
@@ -48,6 +49,53 @@ namespace UltraSlop.Tests
             EngineLoop.OnError += add;
             try { action(); } finally { EngineLoop.OnError -= add; }
             return errors;
+        }
+    }
+}
+
+namespace UltraSlop.Tests
+{
+    public static class Scene
+    {
+        /// <summary>An enemy of the type, standing at the point, tracked by the game.</summary>
+        public static EnemyIdentifier Enemy(EnemyType type, Vector3 at, float health = 10f)
+        {
+            var go = new GameObject(type.ToString()) { layer = 11 };
+            go.transform.position = at;
+            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<Rigidbody>();
+            var eid = go.AddComponent<EnemyIdentifier>();
+            eid.enemyType = type;
+            eid.health = health;
+            (MonoSingleton<EnemyTracker>.Instance ?? new GameObject("EnemyTracker").AddComponent<EnemyTracker>()).enemies.Add(eid);
+            return eid;
+        }
+
+        public static GameObject Floor(float y = -1f)
+        {
+            var floor = new GameObject("Floor") { layer = 8 };
+            floor.transform.position = new Vector3(0f, y - 50f, 0f);
+            floor.AddComponent<SphereCollider>().radius = 50f;
+            return floor;
+        }
+
+        /// <summary>Presses fire (1 or 2) for one frame, as the game's input does.</summary>
+        public static void Press(int fire, int frames = 1)
+        {
+            InputManager im = MonoSingleton<InputManager>.Instance ?? new GameObject("InputManager").AddComponent<InputManager>();
+            InputActionState action = fire == 1 ? im.InputSource.Fire1 : im.InputSource.Fire2;
+            action.WasPerformedThisFrame = action.IsPressed = true;
+            Level.Frames(frames);
+            action.WasPerformedThisFrame = action.IsPressed = false;
+        }
+
+        /// <summary>Removes the enemies and floors a test made, and what its weapons left behind.</summary>
+        public static void Clear(params System.Type[] leftovers)
+        {
+            foreach (EnemyIdentifier e in UnityEngine.Object.FindObjectsOfType<EnemyIdentifier>(true)) UnityEngine.Object.DestroyImmediate(e.gameObject);
+            foreach (GameObject floor in UnityEngine.Object.FindObjectsOfType<GameObject>(true).Where(g => g.name == "Floor")) UnityEngine.Object.DestroyImmediate(floor);
+            foreach (System.Type type in leftovers)
+                foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsOfType(type)) UnityEngine.Object.DestroyImmediate(((Component)o).gameObject);
         }
     }
 }
