@@ -18,6 +18,13 @@ public partial class DifficultyTitle
 {
     private TMP_Text txt2;
 }
+public partial class CameraFrustumTargeter
+{
+    private bool isEnabled;
+    private Camera camera;
+    private RectTransform crosshair;
+    private Matrix4x4 currentTargetApparentTransform;
+}
 public partial class FistControl
 {
     private System.Collections.Generic.List<GameObject> spawnedArms = new System.Collections.Generic.List<GameObject>();

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.InputSystem;
 
 /// <summary>The game's singleton base: Instance is the live component of type T, set in Awake.</summary>
@@ -32,14 +33,41 @@ public partial class GunSetter : MonoSingleton<GunSetter>
 {
     public void ResetWeapons(bool firstTime = false) { }
 }
+/// <summary>The player's arms: Start spawns the blue and red arms; ArmChange and ForceArm switch between the spawned arms.</summary>
 public partial class FistControl : MonoSingleton<FistControl> 
 {
-    public void ArmChange(int orderNum) { }
+    public void ArmChange(int orderNum)
+    {
+        if (orderNum < 0 || orderNum >= spawnedArms.Count) return;
+        if (currentArmObject != null) currentArmObject.SetActive(false);
+        currentArmObject = spawnedArms[orderNum];
+        currentArmObject.SetActive(true);
+        currentPunch = currentArmObject.GetComponentInChildren<Punch>(true);
+        currentVarNum = spawnedArmNums[orderNum];
+    }
     public void CheckFist(string name) { }
-    public bool ForceArm(int varNum, bool animation = false) => true;
+    public bool ForceArm(int varNum, bool animation = false)
+    {
+        int orderNum = spawnedArmNums.IndexOf(varNum);
+        if (orderNum < 0) return false;
+        ArmChange(orderNum);
+        return true;
+    }
     public void ResetFists() { }
     public void ScrollArm() { }
-    public void Start() { }
+    public void Start()
+    {
+        if (spawnedArms.Count > 0) return;
+        AssetReference[] arms = { blueArm, redArm };
+        for (int varNum = 0; varNum < arms.Length; varNum++)
+        {
+            GameObject arm = arms[varNum] != null ? arms[varNum].ToAsset() : null;
+            if (arm == null) continue;
+            spawnedArms.Add(Instantiate(arm, transform));
+            spawnedArmNums.Add(varNum);
+        }
+        if (spawnedArms.Count > 0) ArmChange(0);
+    }
     public void Update() { }
 }
 public partial class NewMovement : MonoSingleton<NewMovement> 

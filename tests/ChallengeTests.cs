@@ -29,6 +29,7 @@ namespace UltraSlop.Tests
             gs.revolverTwirl = new[] { Prefab<Revolver>("Sharpshooter", r => r.gunVariation = 2), Prefab<Revolver>("SharpshooterAlt", r => { r.gunVariation = 2; r.altVersion = true; }) };
             gs.shotgunGrenade = new[] { Prefab<Shotgun>("Shotgun", s => { }), Prefab<ShotgunHammer>("Jackhammer", s => { }) };
             gs.nailMagnet = new[] { Prefab<Nailgun>("Nailgun", n => { }), Prefab<Nailgun>("Sawblade", n => n.altVersion = true) };
+            Level.StartFists(knuckleblaster: true);
             Config.ActiveChallenge.value = mode;
         }
 
@@ -57,6 +58,7 @@ namespace UltraSlop.Tests
                 Config.ActiveChallenge.value = ChallengeMode.PlanetarySystem;
                 Assert.Equal("Sawblade", Slot(2).Single().name);
                 Assert.Equal(Slot(2)[0], Level.Guns.currentWeapon);
+                Assert.Equal(FistType.Heavy, Level.Fists.currentPunch.type);   // the knuckleblaster is forced
 
                 Config.ActiveChallenge.value = ChallengeMode.Hippie;
                 Assert.NotNull(Slot(0).Single().GetComponent<JointWeaponController>());

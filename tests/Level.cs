@@ -33,7 +33,34 @@ namespace UltraSlop.Tests
             new GameObject("WeaponCharges").AddComponent<WeaponCharges>();
             new GameObject("StyleHUD").AddComponent<StyleHUD>();
             new GameObject("HUD").AddComponent<HudMessageReceiver>();
+            new GameObject("Options").AddComponent<OptionsManager>();
+            new GameObject("InputManager").AddComponent<InputManager>();
             EngineLoop.Step();
+        }
+
+        /// <summary>Starts the fists again as the game does, with the arms whose prefabs are given.</summary>
+        public static FistControl StartFists(bool knuckleblaster = false)
+        {
+            Enter();
+            FistControl fc = Fists;
+            var arms = HarmonyLib.Traverse.Create(fc).Field<List<GameObject>>("spawnedArms").Value;
+            foreach (GameObject arm in arms) UnityEngine.Object.DestroyImmediate(arm);
+            arms.Clear();
+            HarmonyLib.Traverse.Create(fc).Field<List<int>>("spawnedArmNums").Value.Clear();
+            fc.currentArmObject = null;
+            fc.blueArm = Arm("Arm Blue", FistType.Standard);
+            fc.redArm = knuckleblaster ? Arm("Arm Red", FistType.Heavy) : null;
+            fc.Start();
+            return fc;
+        }
+
+        private static UnityEngine.AddressableAssets.AssetReference Arm(string name, FistType type)
+        {
+            var arm = new GameObject(name);
+            arm.AddComponent<Punch>().type = type;
+            arm.SetActive(false);
+            UnityEngine.AddressableAssets.Addressables.Assets[name] = arm;
+            return new UnityEngine.AddressableAssets.AssetReference(name);
         }
 
         public static void Frames(int count)
