@@ -160,6 +160,47 @@ namespace UnityEngine
         public static bool GetIgnoreLayerCollision(int a, int b) => IgnoredLayers.Contains((Math.Min(a, b), Math.Max(a, b)));
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { if (ignore) IgnoredPairs.Add((a, b)); else IgnoredPairs.Remove((a, b)); }
 
+        private static HashSet<(Collider, Collider)> _touching = new HashSet<(Collider, Collider)>();
+
+        /// <summary>One physics step, run by each frame: rigidbodies fall and move by their velocity (no
+        /// collision response), and overlapping colliders, one of them on a rigidbody, get the trigger or
+        /// collision messages.</summary>
+        public static void Simulate(float step)
+        {
+            foreach (Rigidbody rb in EngineLoop.AllObjects<Rigidbody>().Where(r => !r.isKinematic && r.gameObject.activeInHierarchy))
+            {
+                if (rb.useGravity) rb.velocity += gravity * step;
+                rb.position += rb.velocity * step;
+            }
+            List<Collider> live = EngineLoop.AllObjects<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy).ToList();
+            var touching = new HashSet<(Collider, Collider)>();
+            for (int i = 0; i < live.Count; i++)
+                for (int j = i + 1; j < live.Count; j++)
+                {
+                    Collider a = live[i], b = live[j];
+                    if (a.attachedRigidbody == null && b.attachedRigidbody == null || a.attachedRigidbody == b.attachedRigidbody) continue;
+                    if (IgnoredPairs.Contains((a, b)) || IgnoredPairs.Contains((b, a)) || GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer)) continue;
+                    if (Vector3.Distance(a.Center, b.Center) > a.Radius + b.Radius) continue;
+                    touching.Add((a, b));
+                    bool trigger = a.isTrigger || b.isTrigger, stay = _touching.Contains((a, b));
+                    if (stay && !trigger) continue;
+                    string message = trigger ? (stay ? "OnTriggerStay" : "OnTriggerEnter") : "OnCollisionEnter";
+                    Contact(a, b, message);
+                    Contact(b, a, message);
+                }
+            _touching = touching;
+        }
+
+        private static void Contact(Collider self, Collider other, string message)
+        {
+            object arg = message == "OnCollisionEnter"
+                ? new Collision { collider = other, relativeVelocity = (other.attachedRigidbody?.velocity ?? Vector3.zero) - (self.attachedRigidbody?.velocity ?? Vector3.zero),
+                    contacts = new[] { new ContactPoint { point = self.Center + (other.Center - self.Center).normalized * self.Radius, normal = (self.Center - other.Center).normalized } } }
+                : (object)other;
+            foreach (MonoBehaviour b in self.GetComponents<MonoBehaviour>())
+                if (Object.Alive(b) && b.isActiveAndEnabled) EngineLoop.Send(b, message, arg);
+        }
+
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q) =>
             EngineLoop.AllObjects<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0 && (!c.isTrigger || q == QueryTriggerInteraction.Collide));
 

@@ -381,6 +381,7 @@ namespace UnityEngine
             List<Behaviour> live = AllObjects<Behaviour>().Where(b => b.isActiveAndEnabled).ToList();
             foreach (Behaviour b in live) if (Started.Add(b)) Send(b, "Start");
             foreach (Behaviour b in live) if (b.isActiveAndEnabled) Send(b, "FixedUpdate");
+            Physics.Simulate(deltaTime);
             foreach (Behaviour b in live) if (b.isActiveAndEnabled) Send(b, "Update");
             foreach (Coroutine c in Coroutines.ToList())
             {

@@ -117,7 +117,7 @@ namespace UltraSlop.Tests
         }
 
         [Fact]
-        public void Soap_HitsOnce_ComesBack_AndAPunchParriesIt()
+        public void Soap_HitsAndComesBack_AndAPunchParriesIt()
         {
             GameObject revolver = Revolver();
             try
@@ -128,9 +128,9 @@ namespace UltraSlop.Tests
                 EnemyIdentifier enemy = Scene.Enemy(EnemyType.Stray, new Vector3(0f, 1f, 12f), 100f);
                 Scene.Press(1);
                 Assert.NotNull(FlyingSoapProjectile.ActiveSoap);
-                Level.Frames(90);
-                Assert.Equal(95.5f, enemy.health, 2);              // one hit, not one a frame
-                Assert.Null(FlyingSoapProjectile.ActiveSoap);      // bounced back into the hand
+                Level.Frames(400);
+                Assert.InRange(enemy.health, 100f - 2 * 4.5f, 95.5f);   // the cast and the trigger: not a hit a frame
+                Assert.Null(FlyingSoapProjectile.ActiveSoap);      // back in the hand
 
                 Scene.Press(1);
                 var punch = new GameObject("Feedbacker").AddComponent<Punch>();

@@ -22,6 +22,7 @@ namespace UltraSlop.Tests
             player.AddComponent<Rigidbody>();
             NewMovement nm = player.AddComponent<NewMovement>();
             nm.rb = player.GetComponent<Rigidbody>();
+            nm.rb.useGravity = false;                  // no ground under the player here: it stands still
             var cam = new GameObject("Main Camera");
             cam.transform.SetParent(player.transform);
             nm.cc = cam.AddComponent<CameraController>();
@@ -90,7 +91,7 @@ namespace UltraSlop.Tests
             var go = new GameObject(type.ToString()) { layer = 11 };
             go.transform.position = at;
             go.AddComponent<CapsuleCollider>();
-            go.AddComponent<Rigidbody>();
+            go.AddComponent<Rigidbody>().useGravity = false;   // it stands, with no ground to stand on
             var eid = go.AddComponent<EnemyIdentifier>();
             eid.enemyType = type;
             eid.health = health;
