@@ -76,6 +76,7 @@ namespace UltraSlop
 
         private void LateUpdate()
         {
+            UltraSlop.Patches.BloodOverchargeManager.Update();
             LidarHighlight.UpdateSharedCommandBuffer();
         }
 

@@ -130,3 +130,20 @@ public partial class RocketLauncher
     private AudioSource aud;
     private AudioSource chargeSound;
 }
+public partial class NewMovement
+{
+    private bool onGasoline;
+    private float fallSpeed;
+    private float boostLeft;
+    private AudioSource audWoosh;
+    private AudioSource greenHpAud;
+    private AudioSource hurtAud;
+}
+public partial class Nail
+{
+    private GameObject sawHitEffect;
+}
+public partial class StyleHUD
+{
+    private bool comboActive;
+}

@@ -75,7 +75,12 @@ public partial class NewMovement : MonoSingleton<NewMovement>
     public void CheckLanding() { }
     public void Dodge() { }
     public void FixedUpdate() { }
-    public void GetHurt(int damage, bool invincible, float scoreLossMultiplier = 1f, bool explosion = false, bool instablack = false, float hardDamageMultiplier = 0.35f, bool ignoreInvincibility = false) { }
+    public void GetHurt(int damage, bool invincible, float scoreLossMultiplier = 1f, bool explosion = false, bool instablack = false, float hardDamageMultiplier = 0.35f, bool ignoreInvincibility = false)
+    {
+        if (dead) return;
+        hp = Math.Max(0, hp - damage);
+        dead = hp == 0;
+    }
     public void Jump() { }
     public void LandingImpact() { }
     public void Respawn() { }

@@ -102,9 +102,22 @@ namespace UltraSlop.Tests
         public static GameObject Floor(float y = -1f)
         {
             var floor = new GameObject("Floor") { layer = 8 };
-            floor.transform.position = new Vector3(0f, y - 50f, 0f);
-            floor.AddComponent<SphereCollider>().radius = 50f;
+            floor.transform.position = new Vector3(0f, y - 1000f, 0f);
+            floor.AddComponent<SphereCollider>().radius = 1000f;
             return floor;
+        }
+
+        /// <summary>The game's explosion prefab, kept out of the way; what spawns it gets a copy.</summary>
+        public static Explosion ExplosionPrefab()
+        {
+            DefaultReferenceManager refs = MonoSingleton<DefaultReferenceManager>.Instance ?? new GameObject("References").AddComponent<DefaultReferenceManager>();
+            if (refs.explosion == null)
+            {
+                refs.explosion = new GameObject("Explosion");
+                refs.explosion.transform.position = new Vector3(0f, -5000f, 0f);
+                refs.explosion.AddComponent<Explosion>();
+            }
+            return refs.explosion.GetComponent<Explosion>();
         }
 
         /// <summary>Presses fire (1 or 2) for one frame, as the game's input does.</summary>
