@@ -305,10 +305,21 @@ public partial class Punch : MonoBehaviour
     public bool TryParryProjectile(Transform target, bool canProjectileBoost = false) => false;
     public void Parry(bool hook = false, EnemyIdentifier eid = null, string customParryText = "") { }
 }
+/// <summary>Fires a railcannon beam on the frame Fire1 is performed.</summary>
 public partial class Railcannon : MonoBehaviour 
 {
     public void OnDisable() { }
-    private void Update() { }
+    private void Update()
+    {
+        InputManager im = MonoSingleton<InputManager>.Instance;
+        if (im == null || !im.InputSource.Fire1.WasPerformedThisFrame) return;
+        var beam = new GameObject("Railcannon Beam").AddComponent<RevolverBeam>();
+        beam.transform.position = transform.position;
+        beam.beamType = BeamType.Railcannon;
+        beam.damage = 8f;
+        beam.sourceWeapon = gameObject;
+        beam.Shoot();
+    }
 }
 public partial class Revolver : MonoBehaviour 
 {

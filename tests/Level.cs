@@ -17,7 +17,12 @@ namespace UltraSlop.Tests
         public static void Enter(string scene = "Level 1-1")
         {
             SceneHelper.CurrentScene = scene;
-            if (Player != null) return;
+            if (Player != null)
+            {
+                Player.transform.position = Vector3.zero;               // each test starts where the last one did not leave it
+                Player.rb.velocity = Vector3.zero;
+                return;
+            }
             var player = new GameObject("Player");
             player.AddComponent<Rigidbody>();
             NewMovement nm = player.AddComponent<NewMovement>();
