@@ -226,6 +226,8 @@ namespace UltraSlop
                     try
                     {
                         GameObject spawned = UnityEngine.Object.Instantiate(beam, pos, Quaternion.LookRotation(dir));
+                        // The beam's Start runs later, after the flag is cleared, so it is set up here.
+                        foreach (RevolverBeam spawnedBeam in spawned.GetComponentsInChildren<RevolverBeam>(true)) SchismRevolverBeamStartPatch.Prefix(spawnedBeam);
                     }
                     finally
                     {

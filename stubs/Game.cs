@@ -149,7 +149,8 @@ public partial class WeaponCharges : MonoSingleton<WeaponCharges>
 }
 public partial class WeaponHUD : MonoSingleton<WeaponHUD> 
 {
-    public void UpdateImage(Sprite icon, Sprite glowIcon, int variation) { }
+    /// <summary>Shows the icon on the HUD's image.</summary>
+    public void UpdateImage(Sprite icon, Sprite glowIcon, int variation) { var image = GetComponent<UnityEngine.UI.Image>(); if (image != null) image.sprite = icon; }
 }
 public partial class SceneHelper : MonoSingleton<SceneHelper> 
 {

@@ -102,3 +102,84 @@ namespace UltraSlop.Tests
         }
     }
 }
+
+namespace UltraSlop.Tests
+{
+    /// <summary>Projectile boosts that ricochet, the Schism's beam, the custom weapon icons.</summary>
+    [Collection("Started plug-in")]
+    public class ReworkTests
+    {
+        [Fact]
+        public void ParriedProjectile_RicochetsOffWalls_ThenFliesOn()
+        {
+            Level.Enter();
+            Config.ProjBoostRicochet.value = true;
+            Config.ProjBoostRicochetCount.value = 1;
+            var projectile = new GameObject("Projectile").AddComponent<Projectile>();
+            projectile.boosted = true;
+            Traverse.Create(projectile).Field("active").SetValue(true);
+            var wall = new GameObject("Wall") { layer = 8 };
+            wall.transform.position = new Vector3(0f, 0f, 3f);
+            var wallCollider = wall.AddComponent<BoxCollider>();
+            var punch = new GameObject("Feedbacker").AddComponent<Punch>();
+            try
+            {
+                punch.ParryProjectile(projectile);
+                Assert.Equal(1, projectile.GetComponent<ProjectileBoostRicochet>().ricochetsRemaining);
+                projectile.Collided(wallCollider);
+                Assert.Equal(0, projectile.GetComponent<ProjectileBoostRicochet>().ricochetsRemaining);
+                Assert.True(projectile.transform.forward.z < 0f);              // turned back off the wall
+            }
+            finally { Object.DestroyImmediate(projectile.gameObject); Object.DestroyImmediate(wall); Object.DestroyImmediate(punch.gameObject); }
+        }
+
+        [Fact]
+        public void SchismVolley_FiresOneWeakBeamThatSparesSchisms()
+        {
+            Level.Enter();
+            Config.SchismMauriceBeam.value = true;
+            Scene.ExplosionPrefab();
+            var face = new GameObject("Malicious Face");
+            var beam = new GameObject("Spider Beam");
+            beam.AddComponent<RevolverBeam>().damage = 40f;
+            beam.SetActive(false);
+            face.AddComponent<MaliciousFace>().spiderBeam = beam;
+            MonoSingleton<DefaultReferenceManager>.Instance.maliciousFace = face;
+            EnemyIdentifier schism = Scene.Enemy(EnemyType.Schism, new Vector3(0f, 0f, 10f));
+            var attacks = schism.gameObject.AddComponent<ZombieProjectiles>();
+            try
+            {
+                attacks.Swing();
+                var tracker = schism.GetComponent<SchismBeamTracker>();
+                tracker.targetBeamShot = 2;
+                attacks.ShootProjectile();
+                Assert.DoesNotContain(Object.FindObjectsOfType<RevolverBeam>(true), b => b.gameObject != beam);
+                attacks.ShootProjectile();
+                RevolverBeam fired = Object.FindObjectsOfType<RevolverBeam>(true).Single(b => b.gameObject != beam);
+                Assert.Equal(2.5f, fired.damage);
+                Assert.Equal(EnemyType.Schism, fired.ignoreEnemyType);
+            }
+            finally { Scene.Clear(typeof(RevolverBeam)); Object.DestroyImmediate(face); }
+        }
+
+        [Fact]
+        public void ModWeapons_ShowTheirOwnIcons()
+        {
+            Level.Enter();
+            var hud = new GameObject("WeaponHUD").AddComponent<WeaponHUD>();
+            var image = hud.gameObject.AddComponent<UnityEngine.UI.Image>();
+            var soap = new GameObject("Soap Weapon");
+            soap.AddComponent<WeaponIcon>();
+            try
+            {
+                Level.Guns.currentWeapon = soap;
+                soap.GetComponent<WeaponIcon>().UpdateIcon();
+                Assert.Same(CleanerWeaponIconHelper.GetSoapIcon(), image.sprite);
+                hud.UpdateImage(null, null, 0);                                    // the game's own call is redirected too
+                Assert.Same(CleanerWeaponIconHelper.GetSoapIcon(), image.sprite);
+                Assert.NotNull(image.sprite);
+            }
+            finally { Object.DestroyImmediate(hud.gameObject); Object.DestroyImmediate(soap); Level.Guns.currentWeapon = null; }
+        }
+    }
+}
