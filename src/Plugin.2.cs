@@ -108,6 +108,23 @@ namespace UltraSlop
         }
     }
 
+    /// <summary>Turrets near a flying whiplash hook get a dodge controller and sidestep it.</summary>
+    [HarmonyPatch(typeof(HookArm), "Update")]
+    public static class TurretWhiplashDodgePatch
+    {
+        [HarmonyPostfix]
+        public static void Postfix(HookArm __instance)
+        {
+            if (__instance == null || __instance.hook == null || __instance.state != HookState.Throwing) return;
+            if (PluginConfig.TurretDodgeHook == null || !PluginConfig.TurretDodgeHook.value) return;
+            foreach (Turret turret in UnityEngine.Object.FindObjectsOfType<Turret>())
+                if (turret.GetComponent<TurretDodgeController>() == null) turret.gameObject.AddComponent<TurretDodgeController>();
+            Vector3 hookDir = (__instance.hook.position - __instance.transform.position).normalized;
+            foreach (TurretDodgeController controller in TurretDodgeController.ActiveTurrets.ToArray())
+                if (controller.CanDodge && Vector3.Distance(__instance.hook.position, controller.transform.position) < 8.5f) controller.Dodge(hookDir);
+        }
+    }
+
     public class TurretDodgeController : MonoBehaviour
     {
         /// <summary>

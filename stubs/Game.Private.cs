@@ -147,3 +147,59 @@ public partial class StyleHUD
 {
     private bool comboActive;
 }
+public partial class Drone
+{
+    private float dodgeCooldown;
+}
+public partial class Gabriel
+{
+    private GameObject thrownObject;
+}
+public partial class GabrielSecond
+{
+    private bool enraged;
+}
+public partial class Gutterman
+{
+    private bool fallen;
+}
+public partial class MaliciousFace
+{
+    private GameObject currentCE;
+    private bool spiderParryable;
+}
+public partial class SpiderBody
+{
+    private GameObject currentCE;
+}
+public partial class Mindflayer
+{
+    private Animator anim;
+    private float beamDistance;
+    private float defaultAnimSpeed = 1f;
+}
+public partial class Shotgun
+{
+    private Transform chainsawAttachPoint;
+}
+public partial class ShotgunHammer
+{
+    private Transform chainsawAttachPoint;
+}
+public partial class StatueBoss
+{
+    private Animator anim;
+    private float dashPower;
+    private int difficulty;
+    private EnemyIdentifier eid;
+    private int extraTackles;
+    private float realSpeedModifier = 1f;
+    private EnemyTarget target;
+    /// <summary>The game's delayed tackle spends one of the extra tackles.</summary>
+    private void DelayedTackle() { if (extraTackles > 0) extraTackles--; }
+}
+public partial class ZombieProjectiles
+{
+    private GameObject currentDecProjectile;
+    private GameObject origWP;
+}

@@ -113,6 +113,8 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            // As in Unity, a particle system comes with its renderer.
+            if (type == typeof(ParticleSystem) && GetComponent<ParticleSystemRenderer>() == null) AddComponent<ParticleSystemRenderer>();
             var c = (Component)Activator.CreateInstance(type, true);
             c._gameObject = this;
             c.name = name;

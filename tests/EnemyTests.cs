@@ -1,0 +1,148 @@
+using System.Linq;
+using HarmonyLib;
+using UltraSlop.Patches;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using Xunit;
+using Config = UltraSlop.PluginConfig;
+
+namespace UltraSlop.Tests
+{
+    /// <summary>Enemy reworks: drones, Cerberus, Guttermen, turrets and strays.</summary>
+    [Collection("Started plug-in")]
+    public class EnemyTests
+    {
+        private static AssetReference Asset<T>(string key) where T : Component
+        {
+            var prefab = new GameObject(key);
+            prefab.transform.position = new Vector3(0f, -5000f, 0f);
+            prefab.AddComponent<T>();
+            Addressables.Assets[key] = prefab;
+            return new AssetReference(key);
+        }
+
+        private static T Enemy<T>(EnemyType type, Vector3 at, float health = 10f) where T : Component
+        {
+            EnemyIdentifier eid = Scene.Enemy(type, at, health);
+            return eid.gameObject.AddComponent<T>();
+        }
+
+        [Fact]
+        public void Drone_DodgesTheHook_FlashesWhenKilledInView_AndExplodesIntoARing()
+        {
+            Level.Enter();
+            Config.DroneWhiplashDodge.value = Config.DroneFlashbangOnDeath.value = Config.DroneDeathProjectiles.value = true;
+            Drone drone = Enemy<Drone>(EnemyType.Drone, new Vector3(0f, 0f, 12f));
+            drone.projectile = Asset<Projectile>("Drone Projectile");
+            var hook = new GameObject("Whiplash").AddComponent<HookArm>();
+            hook.hook = new GameObject("Hook").transform;
+            hook.hook.position = new Vector3(0f, 0f, 8f);
+            try
+            {
+                hook.state = HookState.Throwing;
+                hook.Update();
+                Assert.True(drone.GetComponent<EnemyIdentifier>().hookIgnore);
+                Assert.False(drone.CanBeHooked());
+                hook.state = HookState.Ready;
+
+                drone.Death();
+                Assert.True(FlashbangManager.Instance.Intensity > 2.5f);
+                int projectiles = Object.FindObjectsOfType<Projectile>().Length;
+                drone.Explode();
+                Assert.Equal(projectiles + 8, Object.FindObjectsOfType<Projectile>().Length);
+            }
+            finally { Scene.Clear(typeof(Projectile)); Object.DestroyImmediate(hook.gameObject); Object.DestroyImmediate(hook.hook.gameObject); }
+        }
+
+        [Fact]
+        public void Cerberus_TacklesThriceDashesHarder_AndThrowsTwoMoreOrbs()
+        {
+            Level.Enter();
+            Config.CerberusTripleDash.value = true;
+            StatueBoss cerberus = Enemy<StatueBoss>(EnemyType.Cerberus, new Vector3(0f, 0f, 15f));
+            cerberus.orbProjectile = Asset<Projectile>("Orb");
+            try
+            {
+                cerberus.Tackle();
+                Assert.Equal(2, Traverse.Create(cerberus).Field<int>("extraTackles").Value);
+                cerberus.Dash();
+                Assert.Equal(200f, Traverse.Create(cerberus).Field<float>("dashPower").Value);
+                cerberus.StopDash();
+                Level.Frames(30);                                           // the next tackle follows
+                Assert.Equal(1, Traverse.Create(cerberus).Field<int>("extraTackles").Value);
+                int orbs = Object.FindObjectsOfType<Projectile>().Length;
+                cerberus.Throw();
+                Assert.Equal(orbs + 2, Object.FindObjectsOfType<Projectile>().Length);
+            }
+            finally { Scene.Clear(typeof(Projectile)); }
+        }
+
+        [Fact]
+        public void Gutterman_FallingOverSendsAShockwave_AndLeapsAtThePlayerToFlop()
+        {
+            Level.Enter();
+            Config.GuttermanBellyFlop.value = Config.GuttermanCombatBellyFlop.value = true;
+            Config.GuttermanBellyFlopDamage.value = 8;
+            var cerberus = new GameObject("Cerberus prefab");
+            cerberus.SetActive(false);
+            cerberus.AddComponent<StatueBoss>().stompWave = Asset<PhysicalShockwave>("Stomp Wave");
+            MonoSingleton<DefaultReferenceManager>.Instance.cerberus = cerberus;
+            Gutterman gutterman = Enemy<Gutterman>(EnemyType.Gutterman, new Vector3(0f, 0f, 30f));
+            try
+            {
+                Level.Frames(1);
+                var flop = gutterman.GetComponent<GuttermanBellyFlopController>();
+                gutterman.FallOver();
+                Assert.Equal(8, Object.FindObjectsOfType<PhysicalShockwave>().Single(w => w.transform.position.y > -1000f).damage);
+
+                gutterman.transform.position = new Vector3(0f, 0f, 10f);  // close to the player, once its cooldown is over
+                Level.Frames(60 * 10 + 2);
+                Assert.True(flop.IsCombatFlop);
+                Level.Frames(40);                                          // lands: a second wave, and it gets up again
+                Assert.False(flop.IsCombatFlop);
+                Assert.Equal(2, Object.FindObjectsOfType<PhysicalShockwave>().Count(w => w.transform.position.y > -1000f));
+                Assert.False(Traverse.Create(gutterman).Field<bool>("fallen").Value);
+            }
+            finally { Scene.Clear(typeof(PhysicalShockwave)); Object.DestroyImmediate(cerberus); }
+        }
+
+        [Fact]
+        public void Turret_SidestepsTheWhiplash()
+        {
+            Level.Enter();
+            Config.TurretDodgeHook.value = true;
+            Turret turret = Enemy<Turret>(EnemyType.Stray, new Vector3(0f, 0f, 10f));
+            var hook = new GameObject("Whiplash").AddComponent<HookArm>();
+            hook.hook = new GameObject("Hook").transform;
+            hook.hook.position = new Vector3(0f, 0f, 6f);
+            try
+            {
+                hook.state = HookState.Throwing;
+                hook.Update();
+                var dodge = turret.GetComponent<TurretDodgeController>();
+                Assert.True(dodge.IsDodging);
+                Assert.True(turret.GetComponent<EnemyIdentifier>().hookIgnore);
+                hook.state = HookState.Ready;
+                Level.Frames(120);
+                Assert.NotEqual(0f, turret.transform.position.x);              // stepped aside
+                Assert.False(dodge.IsDodging);
+            }
+            finally { Scene.Clear(); Object.DestroyImmediate(hook.gameObject); Object.DestroyImmediate(hook.hook.gameObject); }
+        }
+
+        [Fact]
+        public void Stray_AttacksFaster()
+        {
+            Level.Enter();
+            Config.StrayMauriceAttack.value = true;
+            ZombieProjectiles stray = Enemy<ZombieProjectiles>(EnemyType.Stray, new Vector3(0f, 0f, 10f));
+            Traverse.Create(stray).Field("coolDown").SetValue(2f);
+            try
+            {
+                Level.Frames(60);
+                Assert.Equal(2f - 1.5f, Traverse.Create(stray).Field<float>("coolDown").Value, 2);   // half again faster than time
+            }
+            finally { Scene.Clear(); }
+        }
+    }
+}
