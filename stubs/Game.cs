@@ -99,7 +99,13 @@ public partial class ZombieProjectiles : MonoBehaviour
 {
     public void CancelAttack() { }
     public void OnGoLimp() { }
-    public void ShootProjectile() { }
+    /// <summary>Fires the enemy's projectile from its shoot point, as the game does.</summary>
+    public void ShootProjectile()
+    {
+        if (projectile == null) return;
+        Transform from = shootPos != null ? shootPos : transform;
+        currentProjectile = Instantiate(projectile, from.position, from.rotation);
+    }
     public void Swing() { }
     public void SwingEnd() { }
     public void ThrowProjectile() { }
@@ -202,9 +208,10 @@ public partial class Drone : MonoBehaviour
     public void Death() { }
     public void Explode() { }
 }
+/// <summary>Fires the shotgun's bullet from its shoot point, as the game does.</summary>
 public partial class EnemyShotgun : MonoBehaviour 
 {
-    public void Fire() { }
+    public void Fire() { if (bullet != null) Instantiate(bullet, shootPoint != null ? shootPoint.position : transform.position, transform.rotation); }
 }
 public partial class Explosion : MonoBehaviour 
 {

@@ -86,7 +86,7 @@ namespace UltraSlop.Tests
             var cerberus = new GameObject("Cerberus prefab");
             cerberus.SetActive(false);
             cerberus.AddComponent<StatueBoss>().stompWave = Asset<PhysicalShockwave>("Stomp Wave");
-            MonoSingleton<DefaultReferenceManager>.Instance.cerberus = cerberus;
+            Scene.References().cerberus = cerberus;
             Gutterman gutterman = Enemy<Gutterman>(EnemyType.Gutterman, new Vector3(0f, 0f, 30f));
             try
             {
@@ -143,6 +143,147 @@ namespace UltraSlop.Tests
                 Assert.Equal(2f - 1.5f, Traverse.Create(stray).Field<float>("coolDown").Value, 2);   // half again faster than time
             }
             finally { Scene.Clear(); }
+        }
+    }
+}
+
+namespace UltraSlop.Tests
+{
+    /// <summary>More enemy reworks: soldiers, Swordsmachines, Mindflayers, Maurice's dash, mannequins, streetcleaners.</summary>
+    [Collection("Started plug-in")]
+    public class EnemyAttackTests
+    {
+        private static GameObject ProjectilePrefab(string name)
+        {
+            var prefab = new GameObject(name);
+            prefab.transform.position = new Vector3(0f, -5000f, 0f);
+            prefab.AddComponent<Projectile>();
+            return prefab;
+        }
+
+        private static int Shots(GameObject prefab) => Object.FindObjectsOfType<Projectile>().Count(p => p.gameObject != prefab);
+
+        [Fact]
+        public void Soldier_ShotBecomesARingOfNine()
+        {
+            Level.Enter();
+            Config.SoldierNineSpread.value = true;
+            ZombieProjectiles soldier = Scene.Enemy(EnemyType.Soldier, new Vector3(0f, 0f, 10f)).gameObject.AddComponent<ZombieProjectiles>();
+            soldier.projectile = ProjectilePrefab("Soldier Shot");
+            try
+            {
+                soldier.ShootProjectile();
+                Assert.Equal(1 + 9, Shots(soldier.projectile));
+                Assert.Equal(9, Object.FindObjectsOfType<Projectile>().Count(p => p.safeEnemyType == EnemyType.Soldier));
+            }
+            finally { Scene.Clear(typeof(Projectile)); }
+        }
+
+        [Fact]
+        public void Swordsmachine_PelletsBounceOffWalls_AndRageSpeedsItUp()
+        {
+            Level.Enter();
+            Config.SwordsMachinePelletRicochet.value = Config.SwordsMachineRageOverdrive.value = true;
+            Config.SwordsMachinePelletBounces.value = 2;
+            SwordsMachine machine = Scene.Enemy(EnemyType.Swordsmachine, new Vector3(0f, 0f, 10f)).gameObject.AddComponent<SwordsMachine>();
+            var shotgun = machine.gameObject.AddComponent<EnemyShotgun>();
+            shotgun.bullet = ProjectilePrefab("Pellet");
+            var wall = new GameObject("Wall") { layer = 8 };
+            wall.transform.position = new Vector3(0f, 0f, 5f);
+            var wallCollider = wall.AddComponent<BoxCollider>();
+            var anim = machine.gameObject.AddComponent<Animator>();
+            Traverse.Create(machine).Field("anim").SetValue(anim);
+            Traverse.Create(machine).Field("normalAnimSpeed").SetValue(1f);
+            try
+            {
+                shotgun.Fire();
+                Projectile pellet = Object.FindObjectsOfType<Projectile>().Single(p => p.gameObject != shotgun.bullet);
+                var bouncer = pellet.GetComponent<SwordsMachinePelletBouncer>();
+                Assert.Equal(2, bouncer.bouncesRemaining);
+                pellet.Collided(wallCollider);
+                Assert.Equal(1, bouncer.bouncesRemaining);
+
+                machine.isEnraged = true;
+                machine.Enrage();
+                Assert.Equal(2.3f, anim.speed, 2);
+                Assert.NotNull(machine.GetComponent<SwordsMachineRageController>());
+            }
+            finally { Scene.Clear(typeof(Projectile)); Object.DestroyImmediate(wall); }
+        }
+
+        [Fact]
+        public void Mindflayer_ProjectilesComeWithASwarmOfThirty()
+        {
+            Level.Enter();
+            Mindflayer flayer = Scene.Enemy(EnemyType.Mindflayer, new Vector3(0f, 0f, 20f)).gameObject.AddComponent<Mindflayer>();
+            flayer.homingProjectile = ProjectilePrefab("Homing");
+            try
+            {
+                flayer.ShootProjectiles();
+                Level.Frames(120);
+                Assert.Equal(30, Object.FindObjectsOfType<MindflayerSwarmProjectile>().Length);
+                Assert.All(Object.FindObjectsOfType<MindflayerSwarmProjectile>(), s => Assert.Equal(Config.MindflayerSwarmDamage.value, s.GetComponent<Projectile>().damage));
+            }
+            finally { Scene.Clear(typeof(Projectile)); }
+        }
+
+        [Fact]
+        public void MaliciousFace_DashesAsideOncePerBeamCharge()
+        {
+            Level.Enter();
+            Config.MauriceLaserDash.value = true;
+            MaliciousFace face = Scene.Enemy(EnemyType.MaliciousFace, new Vector3(0f, 5f, 30f)).gameObject.AddComponent<MaliciousFace>();
+            try
+            {
+                face.ChargeBeam();
+                Traverse.Create(face).Field("beamCharge").SetValue(0.8f);
+                Vector3 before = face.transform.position;
+                face.BeamChargeUpdate();
+                Vector3 dashed = face.transform.position;
+                Assert.True(Vector3.Distance(before, dashed) > 5f);
+                face.BeamChargeUpdate();
+                Assert.Equal(dashed, face.transform.position);         // once per charge
+            }
+            finally { Scene.Clear(); }
+        }
+
+        [Fact]
+        public void Mannequin_ShotIsFollowedByAVolleyOfFour()
+        {
+            Level.Enter();
+            Config.MannequinMindflayerBurst.value = true;
+            Mannequin mannequin = Scene.Enemy(EnemyType.Mannequin, new Vector3(0f, 0f, 15f)).gameObject.AddComponent<Mannequin>();
+            mannequin.projectile = ProjectilePrefab("Mannequin Shot").GetComponent<Projectile>();
+            mannequin.shootTarget = new EnemyTarget(Level.Player.transform);
+            try
+            {
+                mannequin.ShootProjectile();
+                Level.Frames(120);
+                Assert.Equal(4, Shots(mannequin.projectile.gameObject));
+            }
+            finally { Scene.Clear(typeof(Projectile)); }
+        }
+
+        [Fact]
+        public void Streetcleaner_LeavesARingOfFire_ThatBurnsThePlayerOnce()
+        {
+            Level.Enter();
+            Config.StreetcleanerDeathFireRing.value = true;
+            Streetcleaner cleaner = Scene.Enemy(EnemyType.Streetcleaner, new Vector3(0f, 0f, 3f)).gameObject.AddComponent<Streetcleaner>();
+            Level.Player.hp = 100;
+            try
+            {
+                cleaner.OnGoLimp();
+                cleaner.CanisterExplosion();                               // dying twice makes one ring
+                Assert.Single(Object.FindObjectsOfType<StreetcleanerFireRingDamage>());
+                Level.Frames(2);
+                Assert.Equal(85, Level.Player.hp);
+                Level.Player.transform.position = new Vector3(30f, 0f, 0f);   // out of the fire
+                Level.Frames(60 * 6);
+                Assert.Equal(85, Level.Player.hp);
+                Assert.Empty(Object.FindObjectsOfType<StreetcleanerFireRingDamage>());
+            }
+            finally { Scene.Clear(); Level.Enter(); }
         }
     }
 }

@@ -21,6 +21,8 @@ namespace UltraSlop.Tests
             {
                 Player.transform.position = Vector3.zero;               // each test starts where the last one did not leave it
                 Player.rb.velocity = Vector3.zero;
+                Player.hp = 100;
+                Player.dead = false;
                 return;
             }
             var player = new GameObject("Player");
@@ -112,10 +114,13 @@ namespace UltraSlop.Tests
             return floor;
         }
 
+        public static DefaultReferenceManager References() =>
+            MonoSingleton<DefaultReferenceManager>.Instance ?? new GameObject("References").AddComponent<DefaultReferenceManager>();
+
         /// <summary>The game's explosion prefab, kept out of the way; what spawns it gets a copy.</summary>
         public static Explosion ExplosionPrefab()
         {
-            DefaultReferenceManager refs = MonoSingleton<DefaultReferenceManager>.Instance ?? new GameObject("References").AddComponent<DefaultReferenceManager>();
+            DefaultReferenceManager refs = References();
             if (refs.explosion == null)
             {
                 refs.explosion = new GameObject("Explosion");
