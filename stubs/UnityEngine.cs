@@ -17,7 +17,7 @@ namespace UnityEngine
         private static int _nextId;
         private int _id = ++_nextId;
         internal bool _destroyed;
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
         internal void Renew() { _id = ++_nextId; _destroyed = false; }
@@ -169,6 +169,8 @@ namespace UnityEngine
     {
         internal GameObject _gameObject;
         public GameObject gameObject => _gameObject;
+        /// <summary>As in Unity, a component's name is its GameObject's.</summary>
+        public override string name { get => _gameObject != null ? _gameObject.name : base.name; set { if (_gameObject != null) _gameObject.name = value; else base.name = value; } }
         public Transform transform => _gameObject?.transform;
         public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
 
