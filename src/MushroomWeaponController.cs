@@ -273,6 +273,7 @@ namespace UltraSlop
                 {
                     HippieTripManager.Instance.RegisterPuff();
                 }
+                MushroomSpeedManager.ActivateSpeedBoost();
 
                 // 4. Medium AOE damage to enemies in radius
                 DealStonerSporeAOEDamage(22f, 7.5f);

@@ -48,6 +48,7 @@ namespace UltraSlop.Tests
             try
             {
                 Hold<VodkaWeaponController>();
+                Assert.Same(VodkaIconHelper.GetVodkaIcon(), Level.WeaponIcon);
                 Level.Player.hp = 50;
                 Scene.Press(2);
                 Assert.Equal(80, Level.Player.hp);
@@ -70,6 +71,7 @@ namespace UltraSlop.Tests
             try
             {
                 Hold<JointWeaponController>();
+                Assert.Same(JointIconHelper.GetJointIcon(), Level.WeaponIcon);
                 EnemyIdentifier enemy = Scene.Enemy(EnemyType.Stray, new Vector3(0f, 0f, 5f), 100f);
                 for (int puff = 0; puff < 3; puff++) { Scene.Press(2, 45); Level.Frames(50); }
                 Assert.Equal(3, HippieTripManager.Instance.PuffCount);
@@ -89,11 +91,12 @@ namespace UltraSlop.Tests
         }
 
         [Fact]
-        public void Mushroom_ThrownBurstsIntoSpores_EatenBoostsAndTrips()
+        public void Mushroom_ThrownBurstsIntoSpores_EatenSpeedsUpTheGameAndTrips()
         {
             try
             {
                 Hold<MushroomWeaponController>();
+                Assert.Same(MushroomIconHelper.GetMushroomIcon(), Level.WeaponIcon);
                 Scene.Floor(-3f);
                 EnemyIdentifier enemy = Scene.Enemy(EnemyType.Stray, Level.Player.cc.transform.position + Level.Player.cc.transform.forward * 8f, 100f);
                 Scene.Press(1);
@@ -104,6 +107,10 @@ namespace UltraSlop.Tests
                 Level.Frames(60);
                 Scene.Press(2);
                 Assert.Equal(1, HippieTripManager.Instance.PuffCount);
+                Assert.True(MushroomSpeedManager.IsSpeedBoostActive);
+                Assert.Equal(2f, Time.timeScale);                                  // the whole game runs twice as fast
+                Level.Frames(60 * 13);
+                Assert.Equal(1f, Time.timeScale);
             }
             finally { Done(); MushroomSpeedManager.Instance.ResetBoost(); }
         }

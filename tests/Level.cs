@@ -12,6 +12,8 @@ namespace UltraSlop.Tests
         public static NewMovement Player => MonoSingleton<NewMovement>.Instance;
         public static GunControl Guns => MonoSingleton<GunControl>.Instance;
         public static FistControl Fists => MonoSingleton<FistControl>.Instance;
+        /// <summary>The icon the weapon HUD shows.</summary>
+        public static Sprite WeaponIcon => MonoSingleton<WeaponHUD>.Instance.GetComponent<UnityEngine.UI.Image>().sprite;
 
         /// <summary>Loads the named scene with the player in it; objects a test made stay.</summary>
         public static void Enter(string scene = "Level 1-1")
@@ -42,6 +44,7 @@ namespace UltraSlop.Tests
             new GameObject("StyleHUD").AddComponent<StyleHUD>();
             new GameObject("HUD").AddComponent<HudMessageReceiver>();
             new GameObject("Options").AddComponent<OptionsManager>();
+            new GameObject("WeaponHUD").AddComponent<WeaponHUD>().gameObject.AddComponent<UnityEngine.UI.Image>();
             new GameObject("InputManager").AddComponent<InputManager>();
             EngineLoop.Step();
         }

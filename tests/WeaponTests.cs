@@ -166,20 +166,19 @@ namespace UltraSlop.Tests
         public void ModWeapons_ShowTheirOwnIcons()
         {
             Level.Enter();
-            var hud = new GameObject("WeaponHUD").AddComponent<WeaponHUD>();
-            var image = hud.gameObject.AddComponent<UnityEngine.UI.Image>();
+            WeaponHUD hud = MonoSingleton<WeaponHUD>.Instance;
             var soap = new GameObject("Soap Weapon");
             soap.AddComponent<WeaponIcon>();
             try
             {
                 Level.Guns.currentWeapon = soap;
                 soap.GetComponent<WeaponIcon>().UpdateIcon();
-                Assert.Same(CleanerWeaponIconHelper.GetSoapIcon(), image.sprite);
+                Assert.Same(CleanerWeaponIconHelper.GetSoapIcon(), Level.WeaponIcon);
                 hud.UpdateImage(null, null, 0);                                    // the game's own call is redirected too
-                Assert.Same(CleanerWeaponIconHelper.GetSoapIcon(), image.sprite);
-                Assert.NotNull(image.sprite);
+                Assert.Same(CleanerWeaponIconHelper.GetSoapIcon(), Level.WeaponIcon);
+                Assert.NotNull(Level.WeaponIcon);
             }
-            finally { Object.DestroyImmediate(hud.gameObject); Object.DestroyImmediate(soap); Level.Guns.currentWeapon = null; }
+            finally { Object.DestroyImmediate(soap); Level.Guns.currentWeapon = null; }
         }
     }
 }
