@@ -12,23 +12,13 @@ namespace UltraSlop.Tests
     [Collection("Started plug-in")]
     public class BossTests
     {
-        /// <summary>A prefab out of the way; an inactive one stays out of the frames.</summary>
-        private static GameObject Prefab<T>(string name, bool active = false) where T : Component
-        {
-            var prefab = new GameObject(name);
-            prefab.transform.position = new Vector3(0f, -5000f, 0f);
-            prefab.AddComponent<T>();
-            prefab.SetActive(active);
-            return prefab;
-        }
-
         [Fact]
         public void Maurice_KilledFast_SplitsIntoModEnemies_ThatACheckpointClears_AndAParryEnragesIt()
         {
             Level.Enter();
             Config.MauriceMiniSplit.value = Config.MauriceRageOnParry.value = true;
             Config.MauriceMaxKillTime.value = 0.5f;
-            GameObject prefab = Prefab<MaliciousFace>("Maurice prefab");
+            GameObject prefab = Scene.Prefab<MaliciousFace>("Maurice prefab", false);
             prefab.AddComponent<EnemyIdentifier>().enemyType = EnemyType.MaliciousFace;
             Scene.References().maliciousFace = prefab;
             MaliciousFace maurice = Scene.Enemy(EnemyType.MaliciousFace, new Vector3(0f, 5f, 20f), 40f).gameObject.AddComponent<MaliciousFace>();
@@ -78,10 +68,9 @@ namespace UltraSlop.Tests
 
         private static GameObject VirtueInsigniaPrefab()
         {
-            GameObject insignia = Prefab<VirtueInsignia>("Virtue Insignia");
+            GameObject insignia = Scene.Prefab<VirtueInsignia>("Virtue Insignia", false);
             insignia.GetComponent<VirtueInsignia>().explosion = new GameObject("Insignia Beam");
-            Addressables.Assets["Virtue Insignia"] = insignia;
-            GameObject virtue = Prefab<Drone>("Virtue prefab");
+            GameObject virtue = Scene.Prefab<Drone>("Virtue prefab", false);
             virtue.GetComponent<Drone>().projectile = new AssetReference("Virtue Insignia");
             Scene.References().virtue = virtue;
             return insignia;
@@ -129,7 +118,7 @@ namespace UltraSlop.Tests
             Config.VirtueCoreDrop.value = true;
             Config.VirtueCorePelletCount.value = 12;
             var swordsmachine = new GameObject("Swordsmachine prefab");
-            swordsmachine.AddComponent<EnemyShotgun>().bullet = Prefab<Projectile>("Bullet", active: true);
+            swordsmachine.AddComponent<EnemyShotgun>().bullet = Scene.Prefab<Projectile>("Bullet");
             Scene.References().swordsmachine = swordsmachine;
             Drone virtue = Scene.Enemy(EnemyType.Virtue, new Vector3(0f, 5f, 20f)).gameObject.AddComponent<Drone>();
             try
@@ -146,7 +135,7 @@ namespace UltraSlop.Tests
         {
             Level.Enter();
             var swordsmachine = new GameObject("Swordsmachine prefab");
-            swordsmachine.AddComponent<EnemyShotgun>().bullet = Prefab<Projectile>("Bullet", active: true);
+            swordsmachine.AddComponent<EnemyShotgun>().bullet = Scene.Prefab<Projectile>("Bullet");
             Scene.References().swordsmachine = swordsmachine;
             V2 v2 = Scene.Enemy(EnemyType.V2, new Vector3(0f, 0f, 8f), 100f).gameObject.AddComponent<V2>();
             try

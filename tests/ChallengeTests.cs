@@ -12,23 +12,14 @@ namespace UltraSlop.Tests
     [Collection("Started plug-in")]
     public class ChallengeTests
     {
-        private static AssetReference Prefab<T>(string key, System.Action<T> setup) where T : Component
-        {
-            var go = new GameObject(key);
-            setup(go.AddComponent<T>());
-            go.SetActive(false);
-            Addressables.Assets[key] = go;
-            return new AssetReference(key);
-        }
-
         private static void Start(ChallengeMode mode)
         {
             Level.Enter();
             GunSetter gs = MonoSingleton<GunSetter>.Instance;
-            gs.revolverRicochet = new[] { Prefab<Revolver>("Marksman", r => r.gunVariation = 1), Prefab<Revolver>("MarksmanAlt", r => { r.gunVariation = 1; r.altVersion = true; }) };
-            gs.revolverTwirl = new[] { Prefab<Revolver>("Sharpshooter", r => r.gunVariation = 2), Prefab<Revolver>("SharpshooterAlt", r => { r.gunVariation = 2; r.altVersion = true; }) };
-            gs.shotgunGrenade = new[] { Prefab<Shotgun>("Shotgun", s => { }), Prefab<ShotgunHammer>("Jackhammer", s => { }) };
-            gs.nailMagnet = new[] { Prefab<Nailgun>("Nailgun", n => { }), Prefab<Nailgun>("Sawblade", n => n.altVersion = true) };
+            gs.revolverRicochet = new[] { Scene.Asset<Revolver>("Marksman", false, r => r.gunVariation = 1), Scene.Asset<Revolver>("MarksmanAlt", false, r => { r.gunVariation = 1; r.altVersion = true; }) };
+            gs.revolverTwirl = new[] { Scene.Asset<Revolver>("Sharpshooter", false, r => r.gunVariation = 2), Scene.Asset<Revolver>("SharpshooterAlt", false, r => { r.gunVariation = 2; r.altVersion = true; }) };
+            gs.shotgunGrenade = new[] { Scene.Asset<Shotgun>("Shotgun", false), Scene.Asset<ShotgunHammer>("Jackhammer", false) };
+            gs.nailMagnet = new[] { Scene.Asset<Nailgun>("Nailgun", false), Scene.Asset<Nailgun>("Sawblade", false, n => n.altVersion = true) };
             Level.StartFists(knuckleblaster: true);
             Config.ActiveChallenge.value = mode;
         }

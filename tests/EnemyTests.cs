@@ -12,15 +12,6 @@ namespace UltraSlop.Tests
     [Collection("Started plug-in")]
     public class EnemyTests
     {
-        private static AssetReference Asset<T>(string key) where T : Component
-        {
-            var prefab = new GameObject(key);
-            prefab.transform.position = new Vector3(0f, -5000f, 0f);
-            prefab.AddComponent<T>();
-            Addressables.Assets[key] = prefab;
-            return new AssetReference(key);
-        }
-
         private static T Enemy<T>(EnemyType type, Vector3 at, float health = 10f) where T : Component
         {
             EnemyIdentifier eid = Scene.Enemy(type, at, health);
@@ -33,7 +24,7 @@ namespace UltraSlop.Tests
             Level.Enter();
             Config.DroneWhiplashDodge.value = Config.DroneFlashbangOnDeath.value = Config.DroneDeathProjectiles.value = true;
             Drone drone = Enemy<Drone>(EnemyType.Drone, new Vector3(0f, 0f, 12f));
-            drone.projectile = Asset<Projectile>("Drone Projectile");
+            drone.projectile = Scene.Asset<Projectile>("Drone Projectile");
             var hook = new GameObject("Whiplash").AddComponent<HookArm>();
             hook.hook = new GameObject("Hook").transform;
             hook.hook.position = new Vector3(0f, 0f, 8f);
@@ -60,7 +51,7 @@ namespace UltraSlop.Tests
             Level.Enter();
             Config.CerberusTripleDash.value = true;
             StatueBoss cerberus = Enemy<StatueBoss>(EnemyType.Cerberus, new Vector3(0f, 0f, 15f));
-            cerberus.orbProjectile = Asset<Projectile>("Orb");
+            cerberus.orbProjectile = Scene.Asset<Projectile>("Orb");
             try
             {
                 cerberus.Tackle();
@@ -85,7 +76,7 @@ namespace UltraSlop.Tests
             Config.GuttermanBellyFlopDamage.value = 8;
             var cerberus = new GameObject("Cerberus prefab");
             cerberus.SetActive(false);
-            cerberus.AddComponent<StatueBoss>().stompWave = Asset<PhysicalShockwave>("Stomp Wave");
+            cerberus.AddComponent<StatueBoss>().stompWave = Scene.Asset<PhysicalShockwave>("Stomp Wave");
             Scene.References().cerberus = cerberus;
             Gutterman gutterman = Enemy<Gutterman>(EnemyType.Gutterman, new Vector3(0f, 0f, 30f));
             try
@@ -153,14 +144,6 @@ namespace UltraSlop.Tests
     [Collection("Started plug-in")]
     public class EnemyAttackTests
     {
-        private static GameObject ProjectilePrefab(string name)
-        {
-            var prefab = new GameObject(name);
-            prefab.transform.position = new Vector3(0f, -5000f, 0f);
-            prefab.AddComponent<Projectile>();
-            return prefab;
-        }
-
         private static int Shots(GameObject prefab) => Object.FindObjectsOfType<Projectile>().Count(p => p.gameObject != prefab);
 
         [Fact]
@@ -169,7 +152,7 @@ namespace UltraSlop.Tests
             Level.Enter();
             Config.SoldierNineSpread.value = true;
             ZombieProjectiles soldier = Scene.Enemy(EnemyType.Soldier, new Vector3(0f, 0f, 10f)).gameObject.AddComponent<ZombieProjectiles>();
-            soldier.projectile = ProjectilePrefab("Soldier Shot");
+            soldier.projectile = Scene.Prefab<Projectile>("Soldier Shot");
             try
             {
                 soldier.ShootProjectile();
@@ -187,7 +170,7 @@ namespace UltraSlop.Tests
             Config.SwordsMachinePelletBounces.value = 2;
             SwordsMachine machine = Scene.Enemy(EnemyType.Swordsmachine, new Vector3(0f, 0f, 10f)).gameObject.AddComponent<SwordsMachine>();
             var shotgun = machine.gameObject.AddComponent<EnemyShotgun>();
-            shotgun.bullet = ProjectilePrefab("Pellet");
+            shotgun.bullet = Scene.Prefab<Projectile>("Pellet");
             var wall = new GameObject("Wall") { layer = 8 };
             wall.transform.position = new Vector3(0f, 0f, 5f);
             var wallCollider = wall.AddComponent<BoxCollider>();
@@ -216,7 +199,7 @@ namespace UltraSlop.Tests
         {
             Level.Enter();
             Mindflayer flayer = Scene.Enemy(EnemyType.Mindflayer, new Vector3(0f, 0f, 20f)).gameObject.AddComponent<Mindflayer>();
-            flayer.homingProjectile = ProjectilePrefab("Homing");
+            flayer.homingProjectile = Scene.Prefab<Projectile>("Homing");
             try
             {
                 flayer.ShootProjectiles();
@@ -253,7 +236,7 @@ namespace UltraSlop.Tests
             Level.Enter();
             Config.MannequinMindflayerBurst.value = true;
             Mannequin mannequin = Scene.Enemy(EnemyType.Mannequin, new Vector3(0f, 0f, 15f)).gameObject.AddComponent<Mannequin>();
-            mannequin.projectile = ProjectilePrefab("Mannequin Shot").GetComponent<Projectile>();
+            mannequin.projectile = Scene.Prefab<Projectile>("Mannequin Shot").GetComponent<Projectile>();
             mannequin.shootTarget = new EnemyTarget(Level.Player.transform);
             try
             {

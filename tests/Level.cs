@@ -59,19 +59,10 @@ namespace UltraSlop.Tests
             arms.Clear();
             HarmonyLib.Traverse.Create(fc).Field<List<int>>("spawnedArmNums").Value.Clear();
             fc.currentArmObject = null;
-            fc.blueArm = Arm("Arm Blue", FistType.Standard);
-            fc.redArm = knuckleblaster ? Arm("Arm Red", FistType.Heavy) : null;
+            fc.blueArm = Scene.Asset<Punch>("Arm Blue", false, p => p.type = FistType.Standard);
+            fc.redArm = knuckleblaster ? Scene.Asset<Punch>("Arm Red", false, p => p.type = FistType.Heavy) : null;
             fc.Start();
             return fc;
-        }
-
-        private static UnityEngine.AddressableAssets.AssetReference Arm(string name, FistType type)
-        {
-            var arm = new GameObject(name);
-            arm.AddComponent<Punch>().type = type;
-            arm.SetActive(false);
-            UnityEngine.AddressableAssets.Addressables.Assets[name] = arm;
-            return new UnityEngine.AddressableAssets.AssetReference(name);
         }
 
         public static void Frames(int count)
@@ -115,6 +106,24 @@ namespace UltraSlop.Tests
             floor.transform.position = new Vector3(0f, y - 1000f, 0f);
             floor.AddComponent<SphereCollider>().radius = 1000f;
             return floor;
+        }
+
+        /// <summary>A prefab kept out of the way (an inactive one stays out of the frames), loadable by its name.</summary>
+        public static GameObject Prefab<T>(string name, bool active = true, System.Action<T> setup = null) where T : Component
+        {
+            var prefab = new GameObject(name);
+            prefab.transform.position = new Vector3(0f, -5000f, 0f);
+            T component = prefab.AddComponent<T>();
+            setup?.Invoke(component);
+            prefab.SetActive(active);
+            UnityEngine.AddressableAssets.Addressables.Assets[name] = prefab;
+            return prefab;
+        }
+
+        public static UnityEngine.AddressableAssets.AssetReference Asset<T>(string name, bool active = true, System.Action<T> setup = null) where T : Component
+        {
+            Prefab(name, active, setup);
+            return new UnityEngine.AddressableAssets.AssetReference(name);
         }
 
         public static DefaultReferenceManager References() =>
