@@ -54,6 +54,8 @@ namespace UltraSlop.Tests
                 Assert.NotNull(CleanerModeManager.ActiveWasher.GetComponentInChildren<CleanerWasherController>(true));
                 Assert.NotNull(CleanerWeaponIconHelper.GetWasherIcon());
                 Assert.NotEmpty(CleaningModelHelper.GetWasherMesh().vertices);
+                var washer = CleanerModeManager.ActiveWasher.GetComponentInChildren<CleanerWasherController>(true);
+                Assert.NotNull(washer.GetComponent<AudioSource>().clip);                 // its saw sound
 
                 CleanerModeManager.ExitCleanerMode();
                 Level.Frames(1);
