@@ -177,6 +177,7 @@ namespace UltraSlop.Tests
         public void KnuckleblasterPunch_StuckMagnetNearby_IsCarriedByThePlayer()
         {
             Level.Enter();
+            Level.Frames(30);                                              // the magnet grab has a short cooldown from the start
             Config.SelfMagnet.value = true;
             var magnet = new GameObject("Magnet");
             magnet.transform.position = new Vector3(0f, 0f, 3f);
