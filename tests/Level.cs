@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
 using UnityEngine;
 
 namespace UltraSlop.Tests
@@ -69,16 +67,6 @@ namespace UltraSlop.Tests
         {
             for (int i = 0; i < count; i++) EngineLoop.Step();
         }
-
-        /// <summary>Errors the frames log while the action runs.</summary>
-        public static List<Exception> Errors(Action action)
-        {
-            var errors = new List<Exception>();
-            Action<Exception> add = errors.Add;
-            EngineLoop.OnError += add;
-            try { action(); } finally { EngineLoop.OnError -= add; }
-            return errors;
-        }
     }
 }
 
@@ -133,19 +121,14 @@ namespace UltraSlop.Tests
         public static Explosion ExplosionPrefab()
         {
             DefaultReferenceManager refs = References();
-            if (refs.explosion == null)
-            {
-                refs.explosion = new GameObject("Explosion");
-                refs.explosion.transform.position = new Vector3(0f, -5000f, 0f);
-                refs.explosion.AddComponent<Explosion>();
-            }
+            if (refs.explosion == null) refs.explosion = Prefab<Explosion>("Explosion");
             return refs.explosion.GetComponent<Explosion>();
         }
 
         /// <summary>Presses fire (1 or 2) for one frame, as the game's input does.</summary>
         public static void Press(int fire, int frames = 1)
         {
-            InputManager im = MonoSingleton<InputManager>.Instance ?? new GameObject("InputManager").AddComponent<InputManager>();
+            InputManager im = MonoSingleton<InputManager>.Instance;
             InputActionState action = fire == 1 ? im.InputSource.Fire1 : im.InputSource.Fire2;
             action.WasPerformedThisFrame = action.IsPressed = true;
             Level.Frames(frames);
