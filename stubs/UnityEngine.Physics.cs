@@ -172,13 +172,13 @@ namespace UnityEngine
                 if (rb.useGravity) rb.velocity += gravity * step;
                 rb.position += rb.velocity * step;
             }
-            List<Collider> live = EngineLoop.AllObjects<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy).ToList();
+            var live = EngineLoop.AllObjects<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy).Select(c => (collider: c, rb: c.attachedRigidbody)).ToList();
             var touching = new HashSet<(Collider, Collider)>();
             for (int i = 0; i < live.Count; i++)
                 for (int j = i + 1; j < live.Count; j++)
                 {
-                    Collider a = live[i], b = live[j];
-                    if (a.attachedRigidbody == null && b.attachedRigidbody == null || a.attachedRigidbody == b.attachedRigidbody) continue;
+                    Collider a = live[i].collider, b = live[j].collider;
+                    if (live[i].rb == null && live[j].rb == null || live[i].rb == live[j].rb) continue;
                     if (IgnoredPairs.Contains((a, b)) || IgnoredPairs.Contains((b, a)) || GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer)) continue;
                     if (Vector3.Distance(a.Center, b.Center) > a.Radius + b.Radius) continue;
                     touching.Add((a, b));

@@ -117,7 +117,6 @@ namespace UnityEngine
             if (type == typeof(ParticleSystem) && GetComponent<ParticleSystemRenderer>() == null) AddComponent<ParticleSystemRenderer>();
             var c = (Component)Activator.CreateInstance(type, true);
             c._gameObject = this;
-            c.name = name;
             _components.Add(c);
             EngineLoop.Register(c);
             if (c is Behaviour b && activeInHierarchy) { EngineLoop.Awake(b); if (b.enabled && activeInHierarchy) EngineLoop.Send(b, "OnEnable"); }
