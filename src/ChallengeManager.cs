@@ -12,10 +12,11 @@ namespace UltraSlop
     public static class ChallengeManager
     {
         /// <summary>
-        /// A null config entry is treated as no challenge.
+        /// While the ULTRASLOP difficulty is on, the current scene's layer gives the challenge.
+        /// Otherwise the menu's does, and a null config entry is treated as no challenge.
         /// </summary>
-        public static bool IsChallengeActive => PluginConfig.ActiveChallenge != null && PluginConfig.ActiveChallenge.value != ChallengeMode.None;
-        public static ChallengeMode CurrentChallenge => PluginConfig.ActiveChallenge == null ? ChallengeMode.None : PluginConfig.ActiveChallenge.value;
+        public static bool IsChallengeActive => CurrentChallenge != ChallengeMode.None;
+        public static ChallengeMode CurrentChallenge => Patches.UltraslopDifficultyManager.IsActive ? Patches.UltraslopDifficultyManager.GetChallengeForCurrentScene() : PluginConfig.ActiveChallenge == null ? ChallengeMode.None : PluginConfig.ActiveChallenge.value;
         public static bool NeedsChallengeApplied { get; set; } = false;
 
         /// <summary>

@@ -379,7 +379,7 @@ namespace UltraSlop
 
             // In the Roomba challenge, exit is refused while the washer still exists, unless force
             // is passed.
-            if (!force && PluginConfig.ActiveChallenge != null && PluginConfig.ActiveChallenge.value == ChallengeMode.Roomba)
+            if (!force && ChallengeManager.CurrentChallenge == ChallengeMode.Roomba)
             {
                 if (activeWasher != null && activeWasher)
                 {

@@ -6,7 +6,7 @@ namespace UltraSlop
     /// The Hippie challenge's trip. Each puff of the joint, pill or mushroom adds to a stack that
     /// wears off over time; the stack rolls the camera and, when high, inverts movement and then
     /// look input. Vodka sips build an alcohol level that also wears off; once it is full the
-    /// player can't drink.
+    /// player can't drink until it has worn off.
     /// </summary>
     public class HippieTripManager : MonoBehaviour
     {
@@ -23,11 +23,12 @@ namespace UltraSlop
         private int puffs;
         private float tripTimeLeft;
         private float alcohol;
+        private bool alcoholFull;                      // set when the level fills, cleared once it has worn off
         private float tripClock;
 
         public int PuffCount => puffs;
         public float AlcoholLevel => alcohol;
-        public bool CanDrinkAlcohol => alcohol < MaxAlcohol;
+        public bool CanDrinkAlcohol => !alcoholFull;
         public bool IsKeyboardInverted => puffs >= KeyboardInvertPuffs;
         public bool IsMouseInverted => puffs >= MouseInvertPuffs;
         public float CurrentCameraRoll
@@ -62,6 +63,7 @@ namespace UltraSlop
         public void AddAlcoholSip(float amount)
         {
             alcohol = Mathf.Min(alcohol + amount, MaxAlcohol);
+            if (alcohol >= MaxAlcohol) alcoholFull = true;
         }
 
         public void ResetTrip()
@@ -69,6 +71,7 @@ namespace UltraSlop
             puffs = 0;
             tripTimeLeft = 0f;
             alcohol = 0f;
+            alcoholFull = false;
             tripClock = 0f;
         }
 
@@ -76,6 +79,7 @@ namespace UltraSlop
         {
             float dt = Time.deltaTime;
             if (alcohol > 0f) alcohol = Mathf.Max(0f, alcohol - AlcoholDecayPerSecond * dt);
+            if (alcohol <= 0f) alcoholFull = false;
             if (puffs == 0 && alcohol <= 0f) return;
             tripClock += dt;
             if (puffs > 0)

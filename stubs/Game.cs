@@ -25,7 +25,8 @@ public partial class MonoSingleton<T> : MonoBehaviour where T : MonoSingleton<T>
 
 public partial class GunControl : MonoSingleton<GunControl> 
 {
-    public void Start() { }
+    /// <summary>Gathers slot1..slot6 into slots.</summary>
+    public void Start() { UpdateWeaponList(true); }
     public void SwitchWeapon() { }
     public void Update() { }
 }

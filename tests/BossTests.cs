@@ -46,7 +46,7 @@ namespace UltraSlop.Tests
         public void BrokeCoinToss_SetsOffTheBankruptBlast()
         {
             Level.Enter();
-            Config.Mode.value = DeductionMode.CoinToss;
+            Config.Mode.value = DeductionMode.Instant;
             Config.BankruptExplosion.value = true;
             Config.CostPerCoin.value = 100;
             GameProgressSaver.AddMoney(-GameProgressSaver.GetMoney());
@@ -63,7 +63,7 @@ namespace UltraSlop.Tests
                 Assert.Equal(100, spawned.damage);
                 Assert.Equal(Level.Player.transform.position, spawned.transform.position);
             }
-            finally { Scene.Clear(typeof(Explosion)); Object.DestroyImmediate(revolver.gameObject); Config.Mode.value = DeductionMode.Instant; }
+            finally { Scene.Clear(typeof(Explosion)); Object.DestroyImmediate(revolver.gameObject); Config.Mode.value = DeductionMode.EndOfLevel; }
         }
 
         private static GameObject VirtueInsigniaPrefab()

@@ -77,6 +77,47 @@ namespace UltraSlop.Tests
         }
 
         [Fact]
+        public void UltraslopDifficulty_GivesEachLayerItsChallenge_AndTheMenuOtherwise()
+        {
+            try
+            {
+                Start(ChallengeMode.None);
+                ModSaveManager.UltraslopDifficultyActive = true;
+                Level.Enter("Level 2-3");
+                Level.Frames(1);
+                Assert.Equal(new[] { "Sharpshooter", "SharpshooterAlt" }, Slot(0).Select(g => g.name));
+
+                Level.Enter("Level 0-2");
+                Level.Frames(1);
+                Assert.True(CleanerModeManager.IsActive);
+
+                Level.Enter("Level 1-S");
+                Assert.False(ChallengeManager.IsChallengeActive);
+
+                ModSaveManager.UltraslopDifficultyActive = false;
+                Config.ActiveChallenge.value = ChallengeMode.CoinDing;
+                Level.Enter("Level 2-3");
+                Assert.Equal(ChallengeMode.CoinDing, ChallengeManager.CurrentChallenge);
+            }
+            finally { ModSaveManager.UltraslopDifficultyActive = false; CleanerModeManager.ExitCleanerMode(true); Stop(); }
+        }
+
+        [Fact]
+        public void AGunControlStartedInAChallenge_GetsItsLoadoutInTheFirstFrame()
+        {
+            try
+            {
+                Start(ChallengeMode.CoinDing);
+                Transform camera = Level.Guns.transform.parent;
+                Object.DestroyImmediate(Level.Guns.gameObject);
+                new GameObject("GunControl").AddComponent<GunControl>().transform.SetParent(camera);
+                Level.Frames(1);
+                Assert.Equal(new[] { "Marksman", "MarksmanAlt" }, Slot(0).Select(g => g.name));
+            }
+            finally { Stop(); }
+        }
+
+        [Fact]
         public void Watchdog_PutsABrokenLoadoutBack_AndTheRulesHoldEachFrame()
         {
             try
@@ -108,7 +149,7 @@ namespace UltraSlop.Tests
             Config.PreventThrowIfBroke.value = true;
             GameProgressSaver.AddMoney(-GameProgressSaver.GetMoney() + 250);
 
-            Config.Mode.value = DeductionMode.CoinToss;
+            Config.Mode.value = DeductionMode.Instant;                     // the menu's "Instant (Wallet P)"
             revolver.ThrowCoin();
             revolver.ThrowCoin();
             Assert.Equal(50, GameProgressSaver.GetMoney());
@@ -129,7 +170,7 @@ namespace UltraSlop.Tests
             rank.totalPoints = 500;
             rank.SetInfo();
             Assert.Equal(300, rank.totalPoints);
-            Config.Mode.value = DeductionMode.Instant;
+            Config.Mode.value = DeductionMode.EndOfLevel;
             Object.Destroy(stats.gameObject);
         }
 

@@ -17,7 +17,6 @@ namespace UltraSlop.Tests
             var revolver = new GameObject("Piercer");
             revolver.transform.SetParent(Level.Guns.transform);
             revolver.AddComponent<Revolver>();
-            ChallengeManager.EnsureAllSlots(Level.Guns);
             foreach (var slot in Level.Guns.slots) slot.Clear();
             Level.Guns.slot1.Add(revolver);
             Level.Guns.UpdateWeaponList();

@@ -66,6 +66,26 @@ namespace UltraSlop.Tests
         }
 
         [Fact]
+        public void Vodka_IsRefusedOnceTheAlcoholIsFull_UntilItHasWornOff()
+        {
+            try
+            {
+                Hold<VodkaWeaponController>();
+                for (int drink = 0; drink < 6; drink++) { Level.Player.hp = 50; Scene.Press(2); Level.Frames(30); }
+                Level.Player.hp = 50;
+                Scene.Press(2);
+                Assert.Equal(50, Level.Player.hp);
+                Assert.Contains("ТОШНОТА", MonoSingleton<HudMessageReceiver>.Instance.lastMessage);
+
+                Level.Frames(60 * 50);                             // 5 units at 0.1 a second
+                Scene.Press(2);
+                Assert.Equal(80, Level.Player.hp);
+                Level.Frames(30);                                  // the drink's cooldown runs out
+            }
+            finally { Done(); }
+        }
+
+        [Fact]
         public void Joint_PuffsHurtNearbyEnemies_InvertInputAndRollTheCamera()
         {
             try

@@ -23,7 +23,7 @@ namespace UltraSlop.Tests
 
             for (int i = 0; i < 60 * 25; i++) EngineLoop.Step(); // 25 s: one puff wears off, some alcohol too
             Assert.Equal(4, trip.PuffCount);
-            Assert.True(trip.CanDrinkAlcohol);
+            Assert.False(trip.CanDrinkAlcohol);                   // full until the alcohol has worn off
             trip.ResetTrip();
             Assert.Equal(0f, trip.CurrentCameraRoll);
         }

@@ -314,7 +314,7 @@ public static class FinalCyberRankGameOverPatch
             int costPerCoin = PluginConfig.CostPerCoin != null ? PluginConfig.CostPerCoin.value : 100;
             int currentMoney = GameProgressSaver.GetMoney();
 
-            if (mode == DeductionMode.CoinToss || mode == DeductionMode.Both)
+            if (mode == DeductionMode.Instant || mode == DeductionMode.Both)
             {
                 // Having exactly the cost is enough, and it leaves the balance at 0.
                 if (currentMoney < costPerCoin)
@@ -425,13 +425,8 @@ public static class FinalCyberRankGameOverPatch
     {
         public static bool IsRicochetChallengeActive()
         {
-            // The challenge counts as active if either the running challenge or the configured one
-            // is Ricochet.
+            // The challenge counts as active while the running challenge is Ricochet.
             if (ChallengeManager.IsChallengeActive && ChallengeManager.CurrentChallenge == ChallengeMode.Ricochet)
-            {
-                return true;
-            }
-            if (PluginConfig.ActiveChallenge != null && PluginConfig.ActiveChallenge.value == ChallengeMode.Ricochet)
             {
                 return true;
             }
