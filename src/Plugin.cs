@@ -77,6 +77,7 @@ namespace UltraSlop
         private void LateUpdate()
         {
             UltraSlop.Patches.BloodOverchargeManager.Update();
+            UltraSlop.Patches.BossReworkRuntime.Update();
             LidarHighlight.UpdateSharedCommandBuffer();
         }
 

@@ -202,7 +202,7 @@ namespace UnityEngine
         }
 
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q) =>
-            EngineLoop.AllObjects<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0 && (!c.isTrigger || q == QueryTriggerInteraction.Collide));
+            EngineLoop.AllObjects<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0 && (!c.isTrigger || q != QueryTriggerInteraction.Ignore));
 
         // Sphere-vs-ray: the distance along the ray where a sphere of radius r, swept, first touches c.
         internal static bool Cast(Collider c, Vector3 origin, Vector3 dir, float r, float maxDistance, out RaycastHit hit)

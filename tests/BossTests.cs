@@ -89,6 +89,12 @@ namespace UltraSlop.Tests
                 var cross = Object.FindObjectsOfType<GabrielArenaBeamMarker>(true);
                 Assert.Equal(2, cross.Length);
                 Assert.All(cross, b => Assert.Equal(Level.Player.transform.position + Vector3.up * 1.1f, b.transform.position));
+                Config.Preset.value = DifficultyPreset.Insanity;                 // a Virtue's own insignia would get 8 extra beams
+                foreach (var beam in cross) beam.gameObject.SetActive(true);
+                Level.Frames(1);
+                foreach (var beam in cross) beam.GetComponent<VirtueInsignia>().Explode();
+                Assert.All(cross, b => Assert.NotNull(b.GetComponent<VirtueStarAttackController>()));
+                Assert.All(cross, b => Assert.DoesNotContain(b.GetComponentsInChildren<Transform>(true), t => t.name.StartsWith("VirtueExtraBeam_")));
                 foreach (var beam in cross) Object.DestroyImmediate(beam.gameObject);
 
                 second.ChooseAttack();
@@ -107,6 +113,7 @@ namespace UltraSlop.Tests
             {
                 Config.VirtueBeamAttack.value = mode;
                 var insignia = new GameObject("Insignia").AddComponent<VirtueInsignia>();
+                insignia.hadParent = true;                                    // a Virtue's own insignia
                 insignia.explosion = new GameObject("Beam");
                 insignia.explosion.transform.SetParent(insignia.transform);
                 Level.Frames(1);
@@ -149,6 +156,58 @@ namespace UltraSlop.Tests
                 Assert.Equal(6, Object.FindObjectsOfType<Projectile>().Count(p => p.safeEnemyType == EnemyType.V2));
             }
             finally { Scene.Clear(typeof(Projectile)); }
+        }
+
+        [Fact]
+        public void V2_APunchedMineCoinHitsItsOwner()
+        {
+            Level.Enter();
+            EnemyIdentifier v2 = Scene.Enemy(EnemyType.V2, new Vector3(0f, 0f, 15f), 100f);
+            var coin = new GameObject("V2MineCoin");
+            coin.transform.position = Level.Player.cc.cam.transform.position + Level.Player.cc.cam.transform.forward * 2.2f;
+            coin.AddComponent<SphereCollider>().isTrigger = true;                 // a trigger, found by the punch's overlap query
+            coin.AddComponent<V2MineCoin>().ownerEid = v2;
+            var punch = new GameObject("Arm Blue").AddComponent<Punch>();
+            punch.type = FistType.Standard;
+            try
+            {
+                punch.PunchStart();
+                Assert.Equal(65f, v2.health);
+            }
+            finally { Scene.Clear(); Object.DestroyImmediate(coin); Object.DestroyImmediate(punch.gameObject); }
+        }
+
+        [Fact]
+        public void BossTimers_TheMinosRootSlowMotionAndGabrielsDrain_RunOut()
+        {
+            Level.Enter();
+            MinosPrime minos = Scene.Enemy(EnemyType.MinosPrime, new Vector3(0f, 0f, 10f), 100f).gameObject.AddComponent<MinosPrime>();
+            Gabriel gabriel = Scene.Enemy(EnemyType.Gabriel, new Vector3(0f, 0f, -20f), 100f).gameObject.AddComponent<Gabriel>();
+            try
+            {
+                minos.DamageStart();
+                Level.Player.GetHurt(10, false);                                  // a combo hit roots the player
+                Level.Player.rb.velocity = Vector3.right;
+                Level.Frames(1);
+                Assert.Equal(0f, Level.Player.rb.velocity.x);
+                Level.Frames(120);
+                Level.Player.rb.velocity = Vector3.right;
+                Level.Frames(1);
+                Assert.Equal(1f, Level.Player.rb.velocity.x);
+
+                EnemyIdentifier minosEid = minos.GetComponent<EnemyIdentifier>();
+                minosEid.hitter = "parry";
+                minosEid.DeliverDamage(minos.gameObject, Vector3.zero, minos.transform.position, 1f, false);
+                Assert.Equal(0.45f, Time.timeScale);
+                Level.Frames(75);
+                Assert.Equal(1f, Time.timeScale);
+
+                Level.Player.boostCharge = 150f;
+                gabriel.ThrowWeapon(null);
+                Level.Frames(90);
+                Assert.Equal(50f, Level.Player.boostCharge);
+            }
+            finally { Scene.Clear(); BossReworkRuntime.Reset(); Time.timeScale = 1f; Level.Enter(); }
         }
 
         [Fact]

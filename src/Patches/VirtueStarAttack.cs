@@ -153,7 +153,7 @@ namespace UltraSlop.Patches
             // Set before the early returns so a failed or Full-mode spawn is never attempted
             // again.
             _telegraphSpawned = true;
-            VirtueBeamMode mode = VirtueAttackHelper.GetActiveMode();
+            VirtueBeamMode mode = VirtueAttackHelper.GetActiveMode(insignia);
             if (mode == VirtueBeamMode.Full) return;
 
             Quaternion[] raysRotations = VirtueAttackHelper.GetRotations(mode);
@@ -253,7 +253,7 @@ namespace UltraSlop.Patches
             // Telegraph rings are removed before any beams appear, in every mode.
             DestroyTelegraphRings();
 
-            VirtueBeamMode mode = VirtueAttackHelper.GetActiveMode();
+            VirtueBeamMode mode = VirtueAttackHelper.GetActiveMode(insignia);
             if (mode == VirtueBeamMode.Full) return;
 
             Quaternion[] raysRotations = VirtueAttackHelper.GetRotations(mode);
@@ -478,7 +478,7 @@ namespace UltraSlop.Patches
         // Coin reflects Virtue's beam back toward target enemies
         private static void RedirectBeamsFromCoin(Vector3 coinPos, VirtueInsignia vi)
         {
-            VirtueBeamMode mode = VirtueAttackHelper.GetActiveMode();
+            VirtueBeamMode mode = VirtueAttackHelper.GetActiveMode(vi);
 
             // Number of reflected beams depends on the current mode
             int numReflectedBeams = 1;
