@@ -7,7 +7,7 @@ namespace UltraSlop
     public enum DifficultyPreset { VanillaPlus, Hard, Insanity, Custom }
 
     /// <summary>When coin costs are taken: from the wallet at once, from the level's reward, or both.</summary>
-    public enum DeductionMode { Instant, EndOfLevel, Both, CoinToss }
+    public enum DeductionMode { Instant, EndOfLevel, Both }
 
     /// <summary>Default is the vertical beam alone; Cross adds the horizontal; Star adds the diagonals.</summary>
     public enum VirtueBeamMode { Default, Cross, Star, Full }

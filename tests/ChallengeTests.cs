@@ -94,6 +94,11 @@ namespace UltraSlop.Tests
                 Level.Enter("Level 1-S");
                 Assert.False(ChallengeManager.IsChallengeActive);
 
+                Level.Enter("Level 1-1");
+                Config.ActiveChallenge.value = ChallengeMode.Ricochet;   // the menu's Ricochet still sets its rules
+                Assert.Equal(ChallengeMode.CoinDing, ChallengeManager.CurrentChallenge);
+                Assert.True(RicochetChallengeHelper.IsRicochetChallengeActive());
+
                 ModSaveManager.UltraslopDifficultyActive = false;
                 Config.ActiveChallenge.value = ChallengeMode.CoinDing;
                 Level.Enter("Level 2-3");

@@ -57,6 +57,7 @@ namespace UltraSlop.Tests
             Config.Language.value = ModLanguage.English;
             Assert.Equal("Weapons", Config.WeaponsMenu.displayName);
             Assert.StartsWith("Max Points", Config.LidarBuyMaxPoints.text);
+            Assert.All(System.Enum.GetValues<DeductionMode>(), m => Assert.NotEqual(m.ToString(), Config.Mode.GetEnumDisplayName(m)));
         }
 
         [Fact]

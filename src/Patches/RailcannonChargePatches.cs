@@ -425,8 +425,13 @@ public static class FinalCyberRankGameOverPatch
     {
         public static bool IsRicochetChallengeActive()
         {
-            // The challenge counts as active while the running challenge is Ricochet.
+            // The challenge counts as active if either the running challenge or the configured one
+            // is Ricochet.
             if (ChallengeManager.IsChallengeActive && ChallengeManager.CurrentChallenge == ChallengeMode.Ricochet)
+            {
+                return true;
+            }
+            if (PluginConfig.ActiveChallenge != null && PluginConfig.ActiveChallenge.value == ChallengeMode.Ricochet)
             {
                 return true;
             }
