@@ -180,11 +180,11 @@ public class AnkleSprainController : MonoBehaviour
         // 2. Tumble phase if enemy was hit
         if (hitEnemy)
         {
-            yield return StartCoroutine(TumblePhase());
+            yield return TumblePhase();
         }
 
         // 3. Stun phase
-        yield return StartCoroutine(StunPhase(duration, hitEnemy));
+        yield return StunPhase(duration, hitEnemy);
 
         sprainCoroutine = null;
     }
@@ -435,6 +435,7 @@ public class AnkleSprainController : MonoBehaviour
     /// </summary>
     private void Cleanup()
     {
+        bool dead = nm != null && (nm.dead || nm.hp <= 0);
         try
         {
             if (rb != null)
@@ -449,14 +450,14 @@ public class AnkleSprainController : MonoBehaviour
             if (cc != null)
             {
                 cc.tiltRotationZ = 0f;
-                cc.activated = true;
+                if (!dead) cc.activated = true;
             }
         }
         catch { }
 
         try
         {
-            if (nm != null)
+            if (nm != null && !dead)
             {
                 nm.activated = true;
             }
@@ -465,7 +466,7 @@ public class AnkleSprainController : MonoBehaviour
 
         try
         {
-            if (MonoSingleton<GunControl>.Instance != null)
+            if (!dead && MonoSingleton<GunControl>.Instance != null)
             {
                 MonoSingleton<GunControl>.Instance.YesWeapon();
             }
@@ -474,7 +475,7 @@ public class AnkleSprainController : MonoBehaviour
 
         try
         {
-            if (MonoSingleton<FistControl>.Instance != null)
+            if (!dead && MonoSingleton<FistControl>.Instance != null)
             {
                 MonoSingleton<FistControl>.Instance.YesFist();
             }
@@ -493,8 +494,11 @@ public class AnkleSprainController : MonoBehaviour
 
         try
         {
-            Shader.SetGlobalFloat("_Deathness", 0f);
-            Shader.SetGlobalFloat("_Sharpness", 0f);
+            if (!dead)
+            {
+                Shader.SetGlobalFloat("_Deathness", 0f);
+                Shader.SetGlobalFloat("_Sharpness", 0f);
+            }
         }
         catch { }
 
