@@ -64,6 +64,12 @@ public class BrownOilPuddle : MonoBehaviour
     public void Refresh(float growAmount = 0.35f)
     {
         _timeRemaining = lifetime;
+        if (_material != null)
+        {
+            _material.color = _baseColor;
+            if (_material.HasProperty("_Color")) _material.SetColor("_Color", _baseColor);
+            if (_material.HasProperty("_TintColor")) _material.SetColor("_TintColor", _baseColor);
+        }
         if (radius < maxRadius)
         {
             radius = Mathf.Min(maxRadius, radius + growAmount);
