@@ -145,7 +145,9 @@ public class CleanerFishingHook : MonoBehaviour
                     }
 
                     // Valid target found! Move to the exact impact position along this frame's path
-                    transform.position = hit.point;
+                    // A hit that already overlaps at the start reports a zero point, so the current position is used.
+                    Vector3 impactPoint = (hit.distance <= 0f && hit.point == Vector3.zero) ? transform.position : hit.point;
+                    transform.position = impactPoint;
                     if (moveDir.sqrMagnitude > 0.001f)
                     {
                         transform.rotation = Quaternion.LookRotation(moveDir);
@@ -156,11 +158,11 @@ public class CleanerFishingHook : MonoBehaviour
                     EnemyIdentifier targetEid = hit.collider.GetComponentInParent<EnemyIdentifier>();
                     if (targetEid != null && !targetEid.dead)
                     {
-                        AttachToEnemy(targetEid, hit.collider, hit.point);
+                        AttachToEnemy(targetEid, hit.collider, impactPoint);
                     }
                     else
                     {
-                        AttachToWall(hit.collider, hit.point);
+                        AttachToWall(hit.collider, impactPoint);
                     }
                     // Returning here stops the normal step from also moving the hook past the
                     // impact point.
@@ -275,6 +277,7 @@ public class CleanerFishingHook : MonoBehaviour
             MonoSingleton<StyleHUD>.Instance.AddPoints(50, "SCREWED", source, targetEid);
         }
 
+        tickTimer = TickInterval;
         DeliverDrillDamage();
     }
 

@@ -151,8 +151,11 @@ namespace UltraSlop
                 // does not stop another of its colliders from being hit.
                 if (eid == null || eid.dead || processed.Contains(eid)) continue;
 
+                // A hit that already overlaps at the start reports a zero point, so the mouth is used.
+                Vector3 hitPoint = (hit.distance <= 0f && hit.point == Vector3.zero) ? mouth : hit.point;
+
                 // Shielded background safety check
-                if (Physics.Raycast(mouth, (hit.point - mouth).normalized, out RaycastHit wallHit, hit.distance, (int)LayerMaskDefaults.Get((LMD)1), QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(mouth, (hitPoint - mouth).normalized, out RaycastHit wallHit, hit.distance, (int)LayerMaskDefaults.Get((LMD)1), QueryTriggerInteraction.Ignore))
                 {
                     // A wall within 0.5 units of the hit point counts as not blocking.
                     if (wallHit.distance < hit.distance - 0.5f) continue;
@@ -170,10 +173,10 @@ namespace UltraSlop
                 else
                 {
                     Vector3 dir = forward * 3.5f;
-                    eid.DeliverDamage(hit.collider.gameObject, dir, hit.point, chainDmg, false, 0f, gameObject, false, false);
+                    eid.DeliverDamage(hit.collider.gameObject, dir, hitPoint, chainDmg, false, 0f, gameObject, false, false);
                     
                     // Heal the player when sawing at close range
-                    if (Vector3.Distance(mouth, hit.point) <= 8.5f && nm != null && nm.hp < 100)
+                    if (Vector3.Distance(mouth, hitPoint) <= 8.5f && nm != null && nm.hp < 100)
                     {
                         // Heals within 8.5 units only while below 100 hp, once per enemy per tick.
                         // The default 0.35 damage gives RoundToInt(3.5) = 4 hp, and never less

@@ -599,7 +599,9 @@ namespace UltraSlop.Patches
                     if (e != null && !e.dead && !hitEnemies.Contains(e))
                     {
                         hitEnemies.Add(e);
-                        e.DeliverDamage(e.gameObject, dir * 40f, hits[h].point, 25f, true, 1f, (MonoSingleton<NewMovement>.Instance != null ? MonoSingleton<NewMovement>.Instance.gameObject : null), false, false);
+                        // A hit that already overlaps at the start reports a zero point, so the start is used.
+                        Vector3 hitPoint = (hits[h].distance <= 0f && hits[h].point == Vector3.zero) ? startPos : hits[h].point;
+                        e.DeliverDamage(e.gameObject, dir * 40f, hitPoint, 25f, true, 1f, (MonoSingleton<NewMovement>.Instance != null ? MonoSingleton<NewMovement>.Instance.gameObject : null), false, false);
                     }
                 }
 
