@@ -26,6 +26,7 @@ namespace UltraSlop
         private AudioSource aud;
         private AudioClip shredClip;
         private AudioClip launchClip;
+        private float launchSoundEndTime = 0f;
 
         void Awake()
         {
@@ -261,8 +262,9 @@ namespace UltraSlop
                     nm.rb.velocity = blowDir * launchSpeed;
 
                     // Play whoosh immediate action
-                    if (aud != null && launchClip != null)
+                    if (aud != null && launchClip != null && Time.time >= launchSoundEndTime)
                     {
+                        launchSoundEndTime = Time.time + launchClip.length;
                         aud.pitch = 1.1f;
                         aud.PlayOneShot(launchClip, 0.7f);
                     }
