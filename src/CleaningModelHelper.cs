@@ -496,7 +496,7 @@ namespace UltraSlop
             MeshFilter rodCylinder1Mf = rodCylinder1Obj.AddComponent<MeshFilter>();
             rodCylinder1Mf.sharedMesh = GetRodCylinder1Mesh();
             MeshRenderer rodCylinder1Mr = rodCylinder1Obj.AddComponent<MeshRenderer>();
-            rodCylinder1Mr.sharedMaterial = gripMat;
+            rodCylinder1Mr.sharedMaterial = spoolMat;
 
             GameObject rodCylinder2Obj = new GameObject("Cylinder.002");
             rodCylinder2Obj.transform.SetParent(rodContainer.transform, false);
@@ -507,7 +507,7 @@ namespace UltraSlop
             MeshFilter rodCylinder2Mf = rodCylinder2Obj.AddComponent<MeshFilter>();
             rodCylinder2Mf.sharedMesh = GetRodCylinder2Mesh();
             MeshRenderer rodCylinder2Mr = rodCylinder2Obj.AddComponent<MeshRenderer>();
-            rodCylinder2Mr.sharedMaterial = gripMat;
+            rodCylinder2Mr.sharedMaterial = reelMat;
 
             return wrapper;
         }
@@ -574,6 +574,10 @@ namespace UltraSlop
                 }
             }
 
+            int backOffset = verts.Count;
+            verts.AddRange(verts.ToArray());
+            uvs.AddRange(uvs.ToArray());
+
             for (int s = 0; s < sectors; s++)
             {
                 for (int t = 0; t < stacks; t++)
@@ -588,10 +592,10 @@ namespace UltraSlop
                     tris.Add(a); tris.Add(b); tris.Add(c);
                     tris.Add(a); tris.Add(c); tris.Add(d);
 
-                    // Each quad is added again with the opposite winding, so it renders from both
-                    // sides. That gives 10 × 14 × 4 = 560 triangles.
-                    tris.Add(a); tris.Add(c); tris.Add(b);
-                    tris.Add(a); tris.Add(d); tris.Add(c);
+                    // Each quad is added again with the opposite winding on duplicated vertices, so
+                    // it renders from both sides. That gives 10 × 14 × 4 = 560 triangles.
+                    tris.Add(a + backOffset); tris.Add(c + backOffset); tris.Add(b + backOffset);
+                    tris.Add(a + backOffset); tris.Add(d + backOffset); tris.Add(c + backOffset);
                 }
             }
 
