@@ -122,31 +122,31 @@ namespace UltraSlop
             if (gc == null || gc.currentWeapon == null) return;
             GameObject curW = gc.currentWeapon;
 
-            if (curW.GetComponent<JointWeaponController>() != null || curW.name.Contains("Joint"))
+            if ((curW.GetComponent<JointWeaponController>() != null || curW.name.Contains("Joint")) && JointIconHelper.GetJointIcon() != null)
             {
                 icon = JointIconHelper.GetJointIcon();
                 glowIcon = JointIconHelper.GetJointGlowIcon();
                 variation = 1;
             }
-            else if (curW.GetComponent<CleanerSoapController>() != null || curW.name.Contains("Soap"))
+            else if ((curW.GetComponent<CleanerSoapController>() != null || curW.name.Contains("Soap")) && CleanerWeaponIconHelper.GetSoapIcon() != null)
             {
                 icon = CleanerWeaponIconHelper.GetSoapIcon();
                 glowIcon = CleanerWeaponIconHelper.GetSoapGlowIcon();
                 variation = 2;
             }
-            else if (curW.GetComponent<CleanerFishingRodController>() != null || curW.name.Contains("Fishing"))
+            else if ((curW.GetComponent<CleanerFishingRodController>() != null || curW.name.Contains("Fishing")) && CleanerWeaponIconHelper.GetFishingRodIcon() != null)
             {
                 icon = CleanerWeaponIconHelper.GetFishingRodIcon();
                 glowIcon = CleanerWeaponIconHelper.GetFishingRodGlowIcon();
                 variation = 1;
             }
-            else if (curW.GetComponentInChildren<Washer>(true) != null || curW.name.Contains("Washer"))
+            else if ((curW.GetComponentInChildren<Washer>(true) != null || curW.name.Contains("Washer")) && CleanerWeaponIconHelper.GetWasherIcon() != null)
             {
                 icon = CleanerWeaponIconHelper.GetWasherIcon();
                 glowIcon = CleanerWeaponIconHelper.GetWasherGlowIcon();
                 variation = 0;
             }
-            else if (curW.GetComponentInChildren<Vacuum>(true) != null || curW.name.Contains("Vacuum"))
+            else if ((curW.GetComponentInChildren<Vacuum>(true) != null || curW.name.Contains("Vacuum")) && CleanerWeaponIconHelper.GetVacuumIcon() != null)
             {
                 icon = CleanerWeaponIconHelper.GetVacuumIcon();
                 glowIcon = CleanerWeaponIconHelper.GetVacuumGlowIcon();
@@ -154,7 +154,7 @@ namespace UltraSlop
                 // UpdateCustomIcon always passes for a vacuum.
                 variation = curW.name.Contains("Repulsion") ? 1 : 2;
             }
-            else if (curW.GetComponent<PillWeaponController>() != null || curW.name.Contains("Pill"))
+            else if ((curW.GetComponent<PillWeaponController>() != null || curW.name.Contains("Pill")) && CleanerWeaponIconHelper.GetPillIcon() != null)
             {
                 icon = CleanerWeaponIconHelper.GetPillIcon();
                 glowIcon = CleanerWeaponIconHelper.GetPillGlowIcon();
