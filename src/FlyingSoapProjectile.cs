@@ -32,6 +32,8 @@ namespace UltraSlop
         private AudioClip hitEnemyClip;
         private AudioClip parryClip;
         private Transform visualPivot;
+        private Material trailMaterial;
+        private Material particleMaterial;
 
         public static void Spawn(Vector3 position, Vector3 direction, float speed, float damage)
         {
@@ -105,7 +107,8 @@ namespace UltraSlop
             trail.time = GracePeriod;
             trail.startWidth = 0.28f;
             trail.endWidth = 0.02f;
-            trail.material = new Material(Shader.Find("Particles/Standard Unlit") ?? Shader.Find("Standard"));
+            trailMaterial = new Material(Shader.Find("Particles/Standard Unlit") ?? Shader.Find("Standard"));
+            trail.material = trailMaterial;
             trail.startColor = new Color(0.4f, 0.92f, 1f, 0.75f);
             trail.endColor = new Color(0.8f, 0.98f, 1f, 0f);
 
@@ -134,7 +137,8 @@ namespace UltraSlop
             var renderer = GetComponent<ParticleSystemRenderer>();
             if (renderer != null)
             {
-                renderer.material = new Material(Shader.Find("Particles/Standard Unlit") ?? Shader.Find("Standard"));
+                particleMaterial = new Material(Shader.Find("Particles/Standard Unlit") ?? Shader.Find("Standard"));
+                renderer.material = particleMaterial;
             }
         }
 
@@ -443,6 +447,16 @@ namespace UltraSlop
         /// </summary>
         private void OnDestroy()
         {
+            if (trailMaterial != null)
+            {
+                Destroy(trailMaterial);
+            }
+
+            if (particleMaterial != null)
+            {
+                Destroy(particleMaterial);
+            }
+
             if (ActiveSoap == this)
             {
                 ActiveSoap = null;
