@@ -463,10 +463,10 @@ namespace UltraSlop
             System.Collections.Generic.List<int> t = new System.Collections.Generic.List<int>();
 
             // Профиль геометрии бутылки
-            float[] radii = new float[] { 0.0f, 0.010f, 0.035f, 0.075f, 0.110f, 0.145f, 0.165f, 0.185f, 0.205f, 0.230f, 0.248f, 0.250f, 0.272f };
+            float[] heights = new float[] { 0.0f, 0.010f, 0.035f, 0.075f, 0.110f, 0.145f, 0.165f, 0.185f, 0.205f, 0.230f, 0.248f, 0.250f, 0.272f };
             // All three arrays must have the same length. vMaps picks the atlas row for each ring;
             // for example, 0.293 × 256 ≈ 75 lands in the label band (rows 35 to 140).
-            float[] heights = new float[] { 0.036f, 0.040f, 0.040f, 0.040f, 0.040f, 0.040f, 0.036f, 0.026f, 0.0145f, 0.0145f, 0.0145f, 0.0155f, 0.0155f };
+            float[] radii = new float[] { 0.036f, 0.040f, 0.040f, 0.040f, 0.040f, 0.040f, 0.036f, 0.026f, 0.0145f, 0.0145f, 0.0145f, 0.0155f, 0.0155f };
             float[] vMaps = new float[] { 0.020f, 0.110f, 0.137f, 0.293f, 0.430f, 0.547f, 0.625f, 0.700f, 0.780f, 0.860f, 0.887f, 0.902f, 0.984f };
 
             int numRings = radii.Length;
@@ -1021,8 +1021,8 @@ namespace UltraSlop
             System.Collections.Generic.List<Vector2> uv = new System.Collections.Generic.List<Vector2>();
             System.Collections.Generic.List<int> t = new System.Collections.Generic.List<int>();
 
-            float[] radii = { 0.000f, 0.015f, 0.045f, 0.070f, 0.075f, 0.080f, 0.095f };
-            float[] heights = { 0.022f, 0.018f, 0.015f, 0.015f, 0.024f, 0.016f, 0.016f };
+            float[] heights = { 0.000f, 0.015f, 0.045f, 0.070f, 0.075f, 0.080f, 0.095f };
+            float[] radii = { 0.022f, 0.018f, 0.015f, 0.015f, 0.024f, 0.016f, 0.016f };
             float[] vMaps = { 0.000f, 0.150f, 0.450f, 0.700f, 0.750f, 0.800f, 1.000f };
 
             int numRings = radii.Length;
