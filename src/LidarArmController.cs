@@ -55,6 +55,9 @@ namespace UltraSlop
             FistControl fc = MonoSingleton<FistControl>.Instance;
             if (fc == null) return;
 
+            // Only the registered controller scans, so an arm carrying two controllers scans once.
+            if (Instance != this) return;
+
             // Only process if LIDAR arm is currently active
             bool isLidarArmActive = (fc.currentPunch != null && IsLidarArm(fc.currentPunch)) ||
                                     (fc.currentArmObject != null && (fc.currentArmObject.GetComponent<LidarArmController>() != null || fc.currentArmObject.name.Contains("Lidar")));
@@ -125,7 +128,7 @@ namespace UltraSlop
 
             if (im != null && im.Inputs != null && im.Inputs.TryGetValue("Punch", out var keyCode))
             {
-                if (Input.GetKey(keyCode)) return true;
+                return Input.GetKey(keyCode);
             }
 
             // Default keyboard fallbacks for punch (F, G)
