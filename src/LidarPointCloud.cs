@@ -281,7 +281,7 @@ private int _capacity = 2000;
                 _particles[index] = _particles[lastIdx];
             }
             _count--;
-            _head = _count % _capacity;
+            if (_head == lastIdx) _head = index;
             _dirty = true;
         }
 
