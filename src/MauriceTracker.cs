@@ -21,9 +21,16 @@ namespace UltraSlop
         public static MauriceTracker GetTracker(Component comp)
         {
             if (comp == null) return null;
-            // Looks on the root first, then up the parent chain, then down into the children.
+            // Looks up the parent chain, then down into the children.
             // Returns null if none holds a tracker.
-            return comp.transform.root.GetComponent<MauriceTracker>() ?? comp.GetComponentInParent<MauriceTracker>() ?? comp.GetComponentInChildren<MauriceTracker>();
+            return comp.GetComponentInParent<MauriceTracker>() ?? comp.GetComponentInChildren<MauriceTracker>();
+        }
+
+        private static Transform EnemyRoot(Component comp)
+        {
+            Transform t = comp.transform;
+            while (t.parent != null && t.parent.GetComponent<GoreZone>() == null) t = t.parent;
+            return t;
         }
 
         public static MauriceTracker GetOrAddTracker(Component comp)
@@ -32,8 +39,9 @@ namespace UltraSlop
             MauriceTracker tracker = GetTracker(comp);
             if (tracker == null)
             {
-                // A new tracker always goes on the root object, which GetTracker checks first.
-                tracker = comp.transform.root.gameObject.AddComponent<MauriceTracker>();
+                // A new tracker goes on the enemy's top object below its gore zone, which GetTracker
+                // reaches through the parent chain.
+                tracker = EnemyRoot(comp).gameObject.AddComponent<MauriceTracker>();
             }
             return tracker;
         }
@@ -175,7 +183,7 @@ namespace UltraSlop
 
                 baby.transform.localScale = Vector3.one * nextScale;
 
-                MauriceTracker babyTracker = baby.transform.root.GetComponent<MauriceTracker>() ?? baby.transform.root.gameObject.AddComponent<MauriceTracker>();
+                MauriceTracker babyTracker = baby.GetComponent<MauriceTracker>() ?? baby.AddComponent<MauriceTracker>();
                 // Every field is set explicitly, so values from a tracker that already exists on
                 // the new instance do not carry over.
                 babyTracker.generation = this.generation + 1;
@@ -274,7 +282,7 @@ namespace UltraSlop
 
             baby.transform.localScale = Vector3.one * nextScale;
 
-            MauriceTracker babyTracker = baby.transform.root.GetComponent<MauriceTracker>() ?? baby.transform.root.gameObject.AddComponent<MauriceTracker>();
+            MauriceTracker babyTracker = baby.GetComponent<MauriceTracker>() ?? baby.AddComponent<MauriceTracker>();
             babyTracker.generation = 1;
             // With hasSplit true and no splits left, a launched copy never splits.
             babyTracker.splitsRemaining = 0;

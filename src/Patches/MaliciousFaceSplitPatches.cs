@@ -17,12 +17,12 @@ namespace UltraSlop.Patches
         {
             if (__instance == null) return;
             
-            // Only a tracker with generation 0, and only while nothing is cached, stores its root
-            // object. Later faces leave the cache unchanged.
+            // Only a tracker with generation 0, and only while nothing is cached, stores the
+            // enemy's top object, where it sits. Later faces leave the cache unchanged.
             var tracker = MauriceTracker.GetOrAddTracker(__instance);
             if (tracker.generation == 0 && MauriceTracker.CachedMauricePrefab == null)
             {
-                MauriceTracker.CachedMauricePrefab = __instance.transform.root.gameObject;
+                MauriceTracker.CachedMauricePrefab = tracker.gameObject;
             }
         }
     }
