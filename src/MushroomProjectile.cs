@@ -53,6 +53,22 @@ namespace UltraSlop
             BuildVisual();
         }
 
+        void OnDestroy()
+        {
+            if (trail != null && trail.sharedMaterial != null)
+            {
+                Object.Destroy(trail.sharedMaterial);
+            }
+            // The model's stalk and cap materials are made for this projectile as well.
+            if (visualPivot != null)
+            {
+                foreach (Renderer r in visualPivot.GetComponentsInChildren<Renderer>(true))
+                {
+                    if (r.sharedMaterial != null) Object.Destroy(r.sharedMaterial);
+                }
+            }
+        }
+
         private void BuildVisual()
         {
             try
