@@ -97,7 +97,6 @@ namespace UltraSlop
             if (remainingTime > 0f)
             {
                 float delta = Time.unscaledDeltaTime;
-                remainingTime -= delta;
 
                 // Check pause/freeze states via OptionsManager to prevent unpausing
                 OptionsManager opt = MonoSingleton<OptionsManager>.Instance ?? MonoSingleton<OptionsManager>.Instance;
@@ -105,6 +104,7 @@ namespace UltraSlop
 
                 if (!isPaused)
                 {
+                    remainingTime -= delta;
                     TimeController tc = MonoSingleton<TimeController>.Instance;
                     float curStop = 0f;
                     try
@@ -151,7 +151,12 @@ namespace UltraSlop
             bool wasEnabled = wasActive;
             wasActive = false;
 
-            ApplyTimeScale(1.0f);
+            OptionsManager opt = MonoSingleton<OptionsManager>.Instance;
+            bool isPaused = opt != null && (opt.paused || opt.frozen);
+            if (!isPaused)
+            {
+                ApplyTimeScale(1.0f);
+            }
 
             TimeController tc = MonoSingleton<TimeController>.Instance;
             if (tc != null)
@@ -159,7 +164,10 @@ namespace UltraSlop
                 tc.timeScaleModifier = 1f;
                 try { slowDownField?.SetValue(tc, 1f); } catch { }
                 try { currentStopField?.SetValue(tc, 0f); } catch { }
-                try { tc.RestoreTime(); } catch { }
+                if (!isPaused)
+                {
+                    try { tc.RestoreTime(); } catch { }
+                }
             }
 
             if (wasEnabled)
