@@ -28,6 +28,8 @@ namespace UltraSlop
         private readonly Dictionary<EnemyIdentifier, float> enemyCooldowns = new Dictionary<EnemyIdentifier, float>();
         private AudioSource audioSource;
         private ParticleSystem sporeParticles;
+        private Material sporeMaterial;
+        private AudioClip gasClip;
 
         private void Awake()
         {
@@ -40,6 +42,8 @@ namespace UltraSlop
             audioSource.maxDistance = 25f;
 
             AudioClip gas = CreateGasBurstClip();
+            // Only the clip generated here is owned by the zone; the shared fallback clip is not.
+            if (gas != null && gas.name == "Gas_Burst") gasClip = gas;
             if (gas != null)
             {
                 audioSource.PlayOneShot(gas, 0.7f);
@@ -149,6 +153,7 @@ namespace UltraSlop
                                        Shader.Find("Standard"));
             pMat.color = new Color(0.35f, 1f, 0.35f, 0.5f);
             pRenderer.material = pMat;
+            sporeMaterial = pMat;
 
             sporeParticles.Play();
         }
@@ -181,6 +186,12 @@ namespace UltraSlop
             {
                 Destroy(gameObject);
             }
+        }
+
+        private void OnDestroy()
+        {
+            if (sporeMaterial != null) Destroy(sporeMaterial);
+            if (gasClip != null) Destroy(gasClip);
         }
 
         private void DamageEnemiesInSporeZone()
