@@ -115,13 +115,15 @@ namespace UltraSlop.Patches
             return true; // Original sliding permitted otherwise
         }
 
-        // 7. Reactivate the fist whenever it is inactive and the hook arm is idle
+        // 7. Reactivate the fist while sprained when it is inactive and the hook arm is idle
         [HarmonyPatch(typeof(FistControl), "Update")]
         [HarmonyPrefix]
         public static void OnFistControlUpdate(FistControl __instance)
         {
-            // This runs before every FistControl.Update, whatever the sprain setting, and
-            // re-enables the fist whenever the hook arm is Ready or absent.
+            // This runs before every FistControl.Update and, only with the sprain mechanic enabled
+            // while sprained or tumbling, re-enables the fist when the hook arm is Ready or absent.
+            if (PluginConfig.AnkleSprainMechanic == null || !PluginConfig.AnkleSprainMechanic.value) return;
+            if (AnkleSprainController.Instance == null || !(AnkleSprainController.Instance.IsSprained || AnkleSprainController.Instance.IsTumbling)) return;
             if (__instance != null && !__instance.activated)
             {
                 HookArm hook = MonoSingleton<HookArm>.Instance;

@@ -110,14 +110,15 @@ namespace UltraSlop.Patches
             return true;
         }
 
-        // 4. Fist control: re-enable the fist while the hook arm is absent or ready
+        // 4. Fist control: re-enable the fist while sprained and the hook arm is absent or ready
         [HarmonyPatch(typeof(FistControl), "Update")]
         [HarmonyPrefix]
         public static void OnFistControlUpdate(FistControl __instance)
         {
-            // Runs before every FistControl.Update. Whenever the fist is deactivated and the hook
-            // arm is missing or Ready, YesFist is called, so the fist is re-enabled by the next
-            // frame.
+            // Runs before every FistControl.Update. While sprained or tumbling, whenever the fist
+            // is deactivated and the hook arm is missing or Ready, YesFist is called, so the fist
+            // is re-enabled by the next frame.
+            if (AnkleSprainController.Instance == null || !(AnkleSprainController.Instance.IsSprained || AnkleSprainController.Instance.IsTumbling)) return;
             if (__instance != null && !__instance.activated)
             {
                 var hook = MonoSingleton<HookArm>.Instance;
