@@ -924,6 +924,7 @@ namespace UltraSlop.Patches
                         var mat = new Material(Shader.Find("Unlit/Color") ?? Shader.Find("Sprites/Default"));
                         mat.color = new Color(1f, 0.85f, 0.2f, 0.85f);
                         rend.material = mat;
+                        UnityEngine.Object.Destroy(mat, 0.25f);
                     }
                     UnityEngine.Object.Destroy(crack, 0.25f);
                 }
