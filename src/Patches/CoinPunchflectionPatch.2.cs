@@ -152,7 +152,7 @@ namespace UltraSlop.Patches
                 EnemyIdentifier[] allEnemies = UnityEngine.Object.FindObjectsOfType<EnemyIdentifier>();
                 foreach (var e in allEnemies)
                 {
-                    if (e != null && Vector3.Distance(e.transform.position, coinLandPos) <= 3.5f)
+                    if (e != null && !e.dead && Vector3.Distance(e.transform.position, coinLandPos) <= 3.5f)
                     {
                         __state.hadEnemy = true;
                         __state.targetEid = e;
