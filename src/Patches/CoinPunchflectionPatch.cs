@@ -158,10 +158,10 @@ namespace UltraSlop.Patches
                     }
                 }
 
-                if (spawnedCoin == null)
+                if (spawnedCoin == null && __state.existingCoins == null)
                 {
-                    // Second pass, for when the snapshot was never taken or every coin was already
-                    // in it. It matches by the spawned object's name prefix instead.
+                    // Second pass, for when the snapshot was never taken. It matches by the
+                    // spawned object's name prefix instead.
                     for (int i = tracker.revolverCoinsList.Count - 1; i >= 0; i--)
                     {
                         Coin c = tracker.revolverCoinsList[i];
@@ -183,7 +183,7 @@ namespace UltraSlop.Patches
                 // which is not always the nearest one. The coin's own position becomes the target.
                 foreach (EnemyIdentifier eid in enemies)
                 {
-                    if (eid != null && Vector3.Distance(eid.transform.position, coinPos) <= 3.5f)
+                    if (eid != null && !eid.dead && Vector3.Distance(eid.transform.position, coinPos) <= 3.5f)
                     {
                         __state.hadEnemy = true;
                         __state.targetEid = eid;
