@@ -73,7 +73,7 @@ namespace UltraSlop.Patches
                     eid.hookIgnore = true;
 
                     // Perpendicular direction (left or right) relative to the hook's travel direction
-                    Vector3 right = Vector3.Cross(dirFromPlayer, Vector3.up);
+                    Vector3 right = Vector3.Cross(dirFromPlayer, Vector3.up).normalized;
                     // Side is a coin flip. The dodge is 1.4 parts sideways to at most 0.4
                     // vertical, a tilt under 16°, normalized and scaled to 20.
                     if (UnityEngine.Random.value > 0.5f)

@@ -69,7 +69,7 @@ namespace UltraSlop.Patches
                     eid.hookIgnore = true; // Prevent immediate hook attachment during dodge
 
                     // Jump in a direction perpendicular to the hook line, with a random vertical offset
-                    Vector3 sideDir = Vector3.Cross(hookDir, Vector3.up);
+                    Vector3 sideDir = Vector3.Cross(hookDir, Vector3.up).normalized;
                     if (Random.value > 0.5f) sideDir = -sideDir;
                     // The side weight of 1.4 against an up/down offset of at most 0.4 keeps the
                     // jump mostly sideways. With a unit side vector the tilt is at most about 16°.
