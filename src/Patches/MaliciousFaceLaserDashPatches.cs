@@ -43,6 +43,11 @@ namespace UltraSlop.Patches
                 if (Physics.Raycast(transform.position, offset.normalized, out RaycastHit hit, offset.magnitude + 1.5f, layer))
                 {
                     offset = -offset * 0.75f; // Move in the opposite direction instead
+                    // If the opposite side is blocked as well, stay in place.
+                    if (Physics.Raycast(transform.position, offset.normalized, out RaycastHit backHit, offset.magnitude + 1.5f, layer))
+                    {
+                        offset = Vector3.zero;
+                    }
                 }
             }
             catch { }
