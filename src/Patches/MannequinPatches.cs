@@ -84,7 +84,7 @@ namespace UltraSlop.Patches
                 // inner shots rise by 0.35.
                 Vector3 spawnPos = originPos + (spreadRot * Vector3.right * (0.35f + Mathf.Abs(angle) * 0.015f)) + (Vector3.up * heightOffsets[idx]);
                 Projectile proj = UnityEngine.GameObject.Instantiate<Projectile>(mannequin.projectile, spawnPos, spreadRot);
-                proj.targetHandle = mannequin.shootTarget.handle;
+                if (mannequin.shootTarget != null) proj.targetHandle = mannequin.shootTarget.handle;
                 proj.safeEnemyType = EnemyType.Mannequin;
                 // At difficulty 2 or lower, homing turns at 0.75 of its normal speed.
                 if (t.Field<int>("difficulty").Value <= 2) proj.turningSpeedMultiplier = 0.75f;
