@@ -77,6 +77,12 @@ namespace UltraSlop.Patches
             }
             if (_life <= 0f) Destroy(gameObject);
         }
+
+        private void OnDestroy()
+        {
+            Renderer r = GetComponent<Renderer>();
+            if (r != null && r.sharedMaterial != null) Destroy(r.sharedMaterial);
+        }
     }
 
     [HarmonyPatch(typeof(MinosPrime), "DropAttackActivate")]
@@ -221,6 +227,12 @@ namespace UltraSlop.Patches
                 Destroy(gameObject);
             }
         }
+
+        private void OnDestroy()
+        {
+            Renderer r = GetComponent<Renderer>();
+            if (r != null && r.sharedMaterial != null) Destroy(r.sharedMaterial);
+        }
     }
 
     [HarmonyPatch(typeof(SisyphusPrime), "ExplodeAttack")]
@@ -281,6 +293,12 @@ namespace UltraSlop.Patches
                 }
                 Destroy(gameObject);
             }
+        }
+
+        private void OnDestroy()
+        {
+            Renderer r = GetComponent<Renderer>();
+            if (r != null && r.sharedMaterial != null) Destroy(r.sharedMaterial);
         }
     }
 
