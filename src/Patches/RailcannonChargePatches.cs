@@ -16,6 +16,8 @@ namespace UltraSlop.Patches
     [HarmonyPatch]
     public static class RailcannonChargePatches
     {
+        private static readonly HashSet<Explosion> WallExplosions = new HashSet<Explosion>();
+
         /// <summary>
         /// Every call to the WasPerformedThisFrame getter in Update is replaced, not only the fire
         /// input. The InputActionState receiver stays on the stack, so CheckFire1 must take it
@@ -172,6 +174,7 @@ namespace UltraSlop.Patches
                 }
 
                 // Scale down blue particles by 65% (making them 35% of original size)
+                foreach (Explosion e in explosionObj.GetComponentsInChildren<Explosion>(true)) WallExplosions.Add(e);
                 ParticleSystem[] particles = explosionObj.GetComponentsInChildren<ParticleSystem>(true);
                 if (particles != null)
                 {
@@ -195,6 +198,7 @@ namespace UltraSlop.Patches
         public static void ExplosionStartPrefix(Explosion __instance)
         {
             if (__instance == null) return;
+            bool alreadyScaled = WallExplosions.Remove(__instance);
 
             // The weapon name check is case-sensitive: "Railcannon" in the object name,
             // "railcannon" in hitterWeapon.
@@ -223,7 +227,7 @@ namespace UltraSlop.Patches
                 }
 
                 ParticleSystem[] particles = __instance.GetComponentsInChildren<ParticleSystem>(true);
-                if (particles != null)
+                if (particles != null && !alreadyScaled)
                 {
                     foreach (var ps in particles)
                     {
