@@ -263,7 +263,7 @@ namespace UltraSlop.Patches
             PortalTraversalV2[] traversals = default;
             Vector3 endPoint = default;
             // Any environment hit on the straight line to the player cancels, portals included.
-            if (PortalPhysicsV2.Raycast(origin, dirToPlayer, projLengthOnForward, LayerMaskDefaults.Get(LMD.Environment), ref envHit, ref traversals, ref endPoint, QueryTriggerInteraction.Ignore)) return;
+            if (PortalPhysicsV2.Raycast(origin, dirToPlayer, toPlayer.magnitude, LayerMaskDefaults.Get(LMD.Environment), ref envHit, ref traversals, ref endPoint, QueryTriggerInteraction.Ignore)) return;
 
             // A live enemy, or a coin that is unshot or enemy-shot, inside a radius-5 sweep short
             // of the player keeps the original aim. Hits at 0.1 or less are ignored, since
