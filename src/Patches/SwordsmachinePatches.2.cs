@@ -116,7 +116,7 @@ namespace UltraSlop.Patches
 
             var ricochetBouncer = __instance.GetComponent<SwordsMachinePelletBouncer>();
             // Fallback: if the bouncer component is missing on a collision, attach it now.
-            if (ricochetBouncer == null && __instance.safeEnemyType == EnemyType.Soldier && __instance.spreaded)
+            if (ricochetBouncer == null && __instance.safeEnemyType == EnemyType.Swordsmachine && __instance.spreaded)
             {
                 AttachBouncer(__instance);
                 // AttachBouncer returns nothing, so the component is fetched again.
