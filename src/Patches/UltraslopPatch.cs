@@ -534,6 +534,10 @@ namespace UltraSlop.Patches
     [HarmonyPatch(typeof(LevelSelectPanel))]
     public static class LevelSelectPanelUltraslopPatch
     {
+        // Reflection handle for LevelSelectPanel.Setup() so it can be re-invoked.
+        private static readonly MethodInfo SetupMethod =
+            AccessTools.Method(typeof(LevelSelectPanel), "Setup");
+
         /// <summary>
         /// Opens the scope for the game's Setup, so GetProgress calls made inside it see the
         /// override.
@@ -618,6 +622,9 @@ namespace UltraSlop.Patches
                     {
                         img.sprite = cache.originalSprite;
                     }
+
+                    // Let the game set the panel up again from the real progress.
+                    SetupMethod?.Invoke(panel, null);
                 }
                 return;
             }
@@ -881,6 +888,10 @@ namespace UltraSlop.Patches
         private static readonly AccessTools.FieldRef<MenuActSelect, TMP_Text> TextRef =
             AccessTools.FieldRefAccess<MenuActSelect, TMP_Text>("text");
 
+        // Reflection handle for MenuActSelect.OnEnable() so it can be re-invoked.
+        private static readonly MethodInfo OnEnableMethod =
+            AccessTools.Method(typeof(MenuActSelect), "OnEnable");
+
         [HarmonyPrefix]
         public static void Prefix()
         {
@@ -919,6 +930,9 @@ namespace UltraSlop.Patches
                     {
                         text.text = cache.originalText;
                     }
+
+                    // Let the game recompute the act from the real progress.
+                    OnEnableMethod?.Invoke(__instance, null);
                 }
                 return;
             }
