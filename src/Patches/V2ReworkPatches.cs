@@ -408,6 +408,7 @@ namespace UltraSlop.Patches
                             Material mat = new Material(Shader.Find("Unlit/Color") ?? Shader.Find("Sprites/Default"));
                             mat.color = new Color(1f, 0.38f, 0.05f, 0.75f);
                             r.material = mat;
+                            Object.Destroy(mat, 2.2f);
                         }
                         patch.AddComponent<V2FirePatchHazard>();
                         Object.Destroy(patch, 2.2f);
