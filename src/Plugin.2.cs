@@ -667,6 +667,8 @@ namespace UltraSlop
         private AudioSource audioSource;
         private AudioClip crunchClip;
         private List<Renderer> shardRenderers = new List<Renderer>();
+        private readonly List<Mesh> shardMeshes = new List<Mesh>();
+        private Material shardMaterial;
 
         public static void SpawnShards(Vector3 position, Vector3 normal, int count = 24)
         {
@@ -702,6 +704,7 @@ namespace UltraSlop
         {
             Material shardMat = new Material(Shader.Find("psx/vertexlit/vertexlit-nocull") ?? Shader.Find("psx/vertexlit/vertexlit") ?? Shader.Find("Standard"));
             shardMat.name = "M_GlassShard";
+            shardMaterial = shardMat;
             shardMat.color = new Color(0.85f, 0.98f, 0.95f, 0.92f);
             shardMat.SetColor("_Color", shardMat.color);
 
@@ -722,11 +725,22 @@ namespace UltraSlop
 
                 MeshFilter mf = s.AddComponent<MeshFilter>();
                 mf.sharedMesh = CreateShardMesh();
+                shardMeshes.Add(mf.sharedMesh);
                 MeshRenderer mr = s.AddComponent<MeshRenderer>();
                 mr.sharedMaterial = shardMat;
                 
                 shardRenderers.Add(mr);
             }
+        }
+
+        private void OnDestroy()
+        {
+            foreach (var m in shardMeshes)
+            {
+                if (m != null) Destroy(m);
+            }
+            shardMeshes.Clear();
+            if (shardMaterial != null) Destroy(shardMaterial);
         }
 
         private Mesh CreateShardMesh()
