@@ -11,6 +11,7 @@ namespace UltraSlop
         private bool hasExploded;
         private Rigidbody rb;
         private Coin coin;
+        private bool isTouching;
 
         private void Awake()
         {
@@ -37,6 +38,16 @@ namespace UltraSlop
             }
         }
 
+        private void OnCollisionStay(Collision collision)
+        {
+            isTouching = true;
+        }
+
+        private void OnCollisionExit(Collision collision)
+        {
+            isTouching = false;
+        }
+
         private void Update()
         {
             if (hasExploded) return;
@@ -49,7 +60,7 @@ namespace UltraSlop
 
             // A squared speed under 0.2 means under about 0.45 units per second. The level-time
             // guard stops coins that are still at load from exploding in the first half second.
-            if (rb != null && rb.velocity.sqrMagnitude < 0.2f && Time.timeSinceLevelLoad > 0.5f)
+            if (rb != null && isTouching && rb.velocity.sqrMagnitude < 0.2f && Time.timeSinceLevelLoad > 0.5f)
             {
                 TriggerExplosion();
             }
