@@ -26,6 +26,8 @@ namespace UltraSlop
         private AudioSource audioSource;
         private AudioClip bounceClip;
         private AudioClip hitEnemyClip;
+        private Mesh pillMesh;
+        private Material trailMaterial;
 
         private float timeAlive = 0f;
         private const float MaxLifetime = 15f;
@@ -85,6 +87,8 @@ namespace UltraSlop
         private void OnDestroy()
         {
             ActivePills.Remove(this);
+            if (pillMesh != null) Destroy(pillMesh);
+            if (trailMaterial != null) Destroy(trailMaterial);
         }
 
         // Parametric Pill Disc texture (disc face with seam, plus a cylindrical side strip)
@@ -218,7 +222,8 @@ namespace UltraSlop
             meshTransform = modelObj.transform;
 
             MeshFilter mf = modelObj.AddComponent<MeshFilter>();
-            mf.sharedMesh = CreatePillMesh(radius, thickness);
+            pillMesh = CreatePillMesh(radius, thickness);
+            mf.sharedMesh = pillMesh;
 
             MeshRenderer mr = modelObj.AddComponent<MeshRenderer>();
             mr.sharedMaterial = GetPillMaterial();
@@ -230,7 +235,8 @@ namespace UltraSlop
             trail.endWidth = 0.05f;
             trail.startColor = new Color(0.2f, 0.85f, 1f, 0.55f);
             trail.endColor = new Color(0.1f, 0.5f, 1f, 0f);
-            trail.material = new Material(Shader.Find("Particles/Standard Unlit") ?? Shader.Find("Standard"));
+            trailMaterial = new Material(Shader.Find("Particles/Standard Unlit") ?? Shader.Find("Standard"));
+            trail.material = trailMaterial;
         }
 
         // Structured parametric cylindrical Half-Pill mesh generator
