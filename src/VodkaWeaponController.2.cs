@@ -59,6 +59,7 @@ namespace UltraSlop
         {
             Instance = this;
             gc = MonoSingleton<GunControl>.Instance;
+            activeAnimRoutine = null;
             UpdateHudIcon();
             SyncWithConfig();
 
@@ -332,6 +333,7 @@ namespace UltraSlop
 
             bottleVisual.transform.localPosition = idlePos;
             bottleVisual.transform.localRotation = idleRot;
+            activeAnimRoutine = null;
         }
 
         private IEnumerator DoDrinkAnimation()
@@ -390,6 +392,7 @@ namespace UltraSlop
 
             bottleVisual.transform.localPosition = idlePos;
             bottleVisual.transform.localRotation = idleRot;
+            activeAnimRoutine = null;
         }
 
         private static void ShowHudMessage(string msg)
