@@ -77,6 +77,7 @@ namespace UltraSlop
         {
             Instance = this;
             gc = MonoSingleton<GunControl>.Instance;
+            activeAnimRoutine = null;
             UpdateHudIcon();
             SyncWithConfig();
 
@@ -354,6 +355,7 @@ namespace UltraSlop
 
             bottleVisual.transform.localPosition = idlePos;
             bottleVisual.transform.localRotation = idleRot;
+            activeAnimRoutine = null;
         }
 
         private System.Collections.IEnumerator DoDrinkAnimation()
@@ -411,6 +413,7 @@ namespace UltraSlop
 
             bottleVisual.transform.localPosition = idlePos;
             bottleVisual.transform.localRotation = idleRot;
+            activeAnimRoutine = null;
         }
 
         /// <summary>
