@@ -21,7 +21,11 @@ namespace UltraSlop.Tests
             GameObject prefab = Scene.Prefab<MaliciousFace>("Maurice prefab", false);
             prefab.AddComponent<EnemyIdentifier>().enemyType = EnemyType.MaliciousFace;
             Scene.References().maliciousFace = prefab;
+            var zone = new GameObject("Gore Zone").AddComponent<GoreZone>();
             MaliciousFace maurice = Scene.Enemy(EnemyType.MaliciousFace, new Vector3(0f, 5f, 20f), 40f).gameObject.AddComponent<MaliciousFace>();
+            MaliciousFace other = Scene.Enemy(EnemyType.MaliciousFace, new Vector3(10f, 5f, 20f), 40f).gameObject.AddComponent<MaliciousFace>();
+            maurice.transform.SetParent(zone.transform, true);      // two faces in one gore zone split each on its own
+            other.transform.SetParent(zone.transform, true);
             var stats = new GameObject("Stats").AddComponent<StatsManager>();
             try
             {
@@ -31,15 +35,17 @@ namespace UltraSlop.Tests
 
                 maurice.GetComponent<EnemyIdentifier>().DeliverDamage(maurice.gameObject, Vector3.zero, maurice.transform.position, 40f, false);
                 maurice.Die(false);
+                other.GetComponent<EnemyIdentifier>().DeliverDamage(other.gameObject, Vector3.zero, other.transform.position, 40f, false);
+                other.Die(false);
                 var babies = Object.FindObjectsOfType<ModSpawnedEnemy>(true);
-                Assert.InRange(babies.Length, 3, 4);
+                Assert.InRange(babies.Length, 6, 8);
                 Assert.All(babies, b => Assert.Equal(1, b.GetComponent<MauriceTracker>().generation));
 
                 stats.GetCheckPoint();                                          // mod enemies do not carry over
                 Level.Frames(1);
                 Assert.Empty(Object.FindObjectsOfType<ModSpawnedEnemy>(true));
             }
-            finally { Scene.Clear(); Object.DestroyImmediate(prefab); Object.DestroyImmediate(stats.gameObject); }
+            finally { Scene.Clear(typeof(GoreZone)); Object.DestroyImmediate(prefab); Object.DestroyImmediate(stats.gameObject); }
         }
 
         [Fact]

@@ -243,6 +243,10 @@ namespace UltraSlop.Tests
                 mannequin.ShootProjectile();
                 Level.Frames(120);
                 Assert.Equal(4, Shots(mannequin.projectile.gameObject));
+                mannequin.shootTarget = null;                   // with no target the volley still comes whole
+                mannequin.ShootProjectile();
+                Level.Frames(120);
+                Assert.Equal(8, Shots(mannequin.projectile.gameObject));
             }
             finally { Scene.Clear(typeof(Projectile)); }
         }

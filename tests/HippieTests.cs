@@ -129,10 +129,15 @@ namespace UltraSlop.Tests
                 Assert.Equal(1, HippieTripManager.Instance.PuffCount);
                 Assert.True(MushroomSpeedManager.IsSpeedBoostActive);
                 Assert.Equal(2f, Time.timeScale);                                  // the whole game runs twice as fast
+                MonoSingleton<OptionsManager>.Instance.paused = true;
+                Time.timeScale = 0f;
+                Level.Frames(60 * 13);
+                Assert.Equal(0f, Time.timeScale);                                  // a pause holds the boost and the game stopped
+                MonoSingleton<OptionsManager>.Instance.paused = false;
                 Level.Frames(60 * 13);
                 Assert.Equal(1f, Time.timeScale);
             }
-            finally { Done(); MushroomSpeedManager.Instance.ResetBoost(); }
+            finally { Done(); MonoSingleton<OptionsManager>.Instance.paused = false; MushroomSpeedManager.Instance.ResetBoost(); }
         }
 
         [Fact]

@@ -37,6 +37,20 @@ namespace UltraSlop.Tests
 
             Level.Frames(60 * 4);
             Assert.False(ankle.IsSprained || ankle.IsTumbling);
+            Level.Fists.activated = false;                      // unsprained, a fist the game turns off stays off
+            Level.Frames(1);
+            Assert.False(Level.Fists.activated);
+            Level.Fists.activated = true;
+
+            Level.Player.TryStartSlam();                        // dying mid-sprain leaves the player switched off
+            Level.Player.CheckLanding();
+            Level.Player.dead = true;
+            Level.Player.activated = false;
+            Level.Frames(1);
+            Assert.False(ankle.IsSprained || ankle.IsTumbling);
+            Assert.False(Level.Player.activated);
+            Level.Player.dead = false;
+            Level.Player.activated = true;
             Level.Player.falling = ground.heavyFall = ground.onGround = false;
             Config.AnkleSprainBaseChance.value = 5;
         }
