@@ -99,7 +99,7 @@ namespace UltraSlop
                 float delta = Time.unscaledDeltaTime;
 
                 // Check pause/freeze states via OptionsManager to prevent unpausing
-                OptionsManager opt = MonoSingleton<OptionsManager>.Instance ?? MonoSingleton<OptionsManager>.Instance;
+                OptionsManager opt = MonoSingleton<OptionsManager>.Instance;
                 bool isPaused = opt != null && (opt.paused || opt.frozen);
 
                 if (!isPaused)

@@ -211,7 +211,7 @@ namespace UltraSlop
 
         private void DrinkBottle()
         {
-            var movement = MonoSingleton<NewMovement>.Instance ?? MonoSingleton<NewMovement>.Instance;
+            var movement = MonoSingleton<NewMovement>.Instance;
             if (movement == null || movement.dead) return;
 
             // Check if the alcohol tolerance is exhausted

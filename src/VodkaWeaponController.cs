@@ -224,7 +224,7 @@ namespace UltraSlop
 
         private void DrinkBottle()
         {
-            NewMovement nm = MonoSingleton<NewMovement>.Instance ?? NewMovement.Instance;
+            NewMovement nm = MonoSingleton<NewMovement>.Instance;
             if (nm == null || nm.dead) return;
 
             if (HippieTripManager.Instance != null && !HippieTripManager.Instance.CanDrinkAlcohol)
