@@ -719,7 +719,7 @@ namespace UltraSlop
                                             {
                                                 // t runs from 0 at row 78 to 1 at row 96, and pc1
                                                 // and pc2 move toward each other as it grows.
-                                                float t = (float)(y - 78) / 18f;
+                                                float t = (y - 78) / 18f;
                                                 int pc1 = Mathf.RoundToInt(Mathf.Lerp(85f, 88.5f, t));
                                                 int pc2 = Mathf.RoundToInt(Mathf.Lerp(93f, 89.5f, t));
                                                 if (x == pc1 || x == pc1 + 1 || x == pc2 || x == pc2 - 1) c = innerText;
@@ -1243,7 +1243,7 @@ namespace UltraSlop
                         // vP runs from 0 at row 41 to 1 at row 128. SmoothStep clamps its
                         // argument, so with the factor 1.2 the cap reaches full red from about row
                         // 113 upward.
-                        float vP = (float)(y - 41) / 87f;
+                        float vP = (y - 41) / 87f;
                         c = Color.Lerp(capShadow, capRed, Mathf.SmoothStep(0f, 1f, vP * 1.2f));
 
                         // Each spot is stored as a Vector3 of x centre, y centre and radius in

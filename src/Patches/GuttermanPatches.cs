@@ -82,7 +82,7 @@ namespace UltraSlop.Patches
                     ws.speed = sp;
                     // Damage is scaled by the Gutterman's total damage modifier, so 8 with a
                     // modifier of 1.5 rounds to 12.
-                    ws.damage = Mathf.RoundToInt((float)dmg * modifier);
+                    ws.damage = Mathf.RoundToInt(dmg * modifier);
                     ws.maxSize = 100f;
                     ws.enemy = true;
                     // Makes the wave count as coming from an enemy, of the Cerberus type.
