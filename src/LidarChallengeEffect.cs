@@ -528,6 +528,21 @@ namespace UltraSlop
             }
         }
 
+        // Unlike SetLayerRecursively, this records nothing and leaves objects on any other layer,
+        // so the layers just restored stay.
+        private void ResetViewModelLayer(GameObject obj)
+        {
+            if (obj == null) return;
+            if (obj.layer == VIEWMODEL_LAYER)
+                obj.layer = 0;
+            Transform t = obj.transform;
+            for (int i = 0; i < t.childCount; i++)
+            {
+                var child = t.GetChild(i);
+                if (child != null) ResetViewModelLayer(child.gameObject);
+            }
+        }
+
         // =================================================================
         // RESTORE
         // =================================================================
@@ -556,13 +571,14 @@ namespace UltraSlop
             }
             _originalLayers.Clear();
 
-            // Safety: reset HUD and weapon layers to default
+            // Safety: weapon, arm and point-cloud objects still on the viewmodel layer go back to
+            // default
             if (MonoSingleton<GunControl>.Instance != null)
-                SetLayerRecursively(MonoSingleton<GunControl>.Instance.gameObject, 0);
+                ResetViewModelLayer(MonoSingleton<GunControl>.Instance.gameObject);
             if (MonoSingleton<FistControl>.Instance != null)
-                SetLayerRecursively(MonoSingleton<FistControl>.Instance.gameObject, 0);
+                ResetViewModelLayer(MonoSingleton<FistControl>.Instance.gameObject);
             if (LidarPointCloud.Instance != null)
-                SetLayerRecursively(LidarPointCloud.Instance.gameObject, 0);
+                ResetViewModelLayer(LidarPointCloud.Instance.gameObject);
 
             // Restore scene camera settings
             if (_cam != null && _settingsSaved)

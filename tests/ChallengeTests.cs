@@ -62,6 +62,7 @@ namespace UltraSlop.Tests
                 Assert.True(CleanerModeManager.IsActive);
                 Assert.Contains(CleanerModeManager.ActiveWasher, Slot(0));
 
+                Level.Guns.gameObject.layer = 13;                 // a layer of its own, kept after the blackout
                 Config.ActiveChallenge.value = ChallengeMode.Lidar;
                 Assert.True(LidarChallengeEffect.IsActive);
                 Assert.False(CleanerModeManager.IsActive);
@@ -72,8 +73,9 @@ namespace UltraSlop.Tests
 
                 Config.ActiveChallenge.value = ChallengeMode.None;
                 Assert.False(LidarChallengeEffect.IsActive);
+                Assert.Equal(13, Level.Guns.gameObject.layer);
             }
-            finally { Stop(); }
+            finally { Stop(); Level.Guns.gameObject.layer = 0; }
         }
 
         [Fact]
