@@ -129,11 +129,12 @@ namespace UltraSlop
                 // Disable the GameObject immediately to stop its Update() logic
                 obj.SetActive(false);
 
-                EnemyIdentifier eid = obj.GetComponentInChildren<EnemyIdentifier>() ?? obj.GetComponentInParent<EnemyIdentifier>();
+                // The object is already inactive, so the lookups include inactive objects.
+                EnemyIdentifier eid = obj.GetComponentInChildren<EnemyIdentifier>(true) ?? obj.GetComponentInParent<EnemyIdentifier>(true);
                 if (eid != null)
                 {
                     // Explicitly disable mini-boss split logic so children do not respawn
-                    MauriceTracker tracker = obj.GetComponent<MauriceTracker>() ?? obj.GetComponentInChildren<MauriceTracker>();
+                    MauriceTracker tracker = obj.GetComponent<MauriceTracker>() ?? obj.GetComponentInChildren<MauriceTracker>(true);
                     if (tracker != null)
                     {
                         tracker.splitsRemaining = 0;

@@ -193,7 +193,7 @@ namespace UnityEngine
             return found.ToArray();
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>().FirstOrDefault();
+        public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>().FirstOrDefault(c => includeInactive || (c as Component).gameObject.activeInHierarchy);
         public T[] GetComponentsInParent<T>()
         {
             var found = new List<T>();

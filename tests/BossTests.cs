@@ -41,9 +41,11 @@ namespace UltraSlop.Tests
                 Assert.InRange(babies.Length, 6, 8);
                 Assert.All(babies, b => Assert.Equal(1, b.GetComponent<MauriceTracker>().generation));
 
+                var eids = babies.Select(b => b.GetComponent<EnemyIdentifier>()).ToList();
                 stats.GetCheckPoint();                                          // mod enemies do not carry over
                 Level.Frames(1);
                 Assert.Empty(Object.FindObjectsOfType<ModSpawnedEnemy>(true));
+                Assert.All(eids, e => Assert.True(e.dead));
             }
             finally { Scene.Clear(typeof(GoreZone)); Object.DestroyImmediate(prefab); Object.DestroyImmediate(stats.gameObject); }
         }
