@@ -34,6 +34,19 @@ namespace UltraSlop.Tests
                 Assert.Equal(8f * expected, beam.damage, 1);
                 Assert.Equal(1f, beam.GetComponent<ChargedRailcannonBeam>().chargeTime, 1);
 
+                cannon.variation = 2;                                   // a full charge's blast, started after Shoot, is widened
+                Config.RailcannonWallExplosionChargeTime.value = 1f;
+                fire1.IsPressed = true;
+                Level.Frames(65);
+                fire1.IsPressed = false;
+                fire1.WasPerformedThisFrame = true;
+                Level.Frames(1);
+                fire1.WasPerformedThisFrame = false;
+                var blast = new GameObject("Beam Explosion").AddComponent<Explosion>();
+                Level.Frames(1);
+                Assert.Equal(Config.RailcannonRedExplosionSize.value, blast.maxSize);
+                Object.Destroy(blast.gameObject);
+
                 Config.RailcannonExplodeInHandsChance.value = 100;
                 Config.RailcannonWallExplosionChargeTime.value = 1f;
                 Level.Player.hp = 100;

@@ -79,6 +79,7 @@ namespace UltraSlop.Patches
             ChargedRailcannonBeam charged = __instance.gameObject.AddComponent<ChargedRailcannonBeam>();
             charged.chargeTime = time;
             charged.variation = variation;
+            charged.firedFrame = Time.frameCount;
 
             float baseFrac = PluginConfig.RailcannonBaseDamageFraction != null ? PluginConfig.RailcannonBaseDamageFraction.value : 0.25f;
             float chargeMult = PluginConfig.RailcannonChargeDamageMultiplier != null ? PluginConfig.RailcannonChargeDamageMultiplier.value : 1.5f;
@@ -96,14 +97,18 @@ namespace UltraSlop.Patches
         }
 
         /// <summary>
-        /// CurrentFiringBeam is non-null only during a charged Shoot call. Explosions whose Start
-        /// runs later are not seen as charged, even if they came from that beam.
+        /// An uncharged shot clears CurrentFiringBeam. A charged beam stays published, because the
+        /// explosions it spawns run Start after Shoot returns; ExplosionStartPrefix only takes it
+        /// in the frame of the shot and the next.
         /// </summary>
         [HarmonyPatch(typeof(RevolverBeam), "Shoot")]
         [HarmonyPostfix]
         public static void RevolverBeamShootPostfix(RevolverBeam __instance)
         {
-            RailcannonChargeHelper.CurrentFiringBeam = null;
+            if (__instance == null || !__instance.TryGetComponent<ChargedRailcannonBeam>(out _))
+            {
+                RailcannonChargeHelper.CurrentFiringBeam = null;
+            }
         }
 
         [HarmonyPatch(typeof(RevolverBeam), "HitSomething")]
@@ -206,6 +211,8 @@ namespace UltraSlop.Patches
                                 (__instance.hitterWeapon != null && __instance.hitterWeapon.Contains("railcannon"));
 
             var chargedBeam = RailcannonChargeHelper.CurrentFiringBeam;
+            // The beam's own explosions start in the frame of its shot or the next.
+            if (chargedBeam != null && Time.frameCount - chargedBeam.firedFrame > 1) chargedBeam = null;
 
             if (isRailcannon || chargedBeam != null)
             {

@@ -10,6 +10,7 @@ namespace UltraSlop.Patches
         public int variation = 0;
         public float damageMultiplier;
         public bool hasExploded = false;
+        public int firedFrame;
     }
 
     /// <summary>
