@@ -736,6 +736,10 @@ namespace UltraSlop.Patches
     [HarmonyPatch(typeof(LayerSelect))]
     public static class LayerSelectUltraslopPatch
     {
+        // Reflection handle for LayerSelect.Setup() so it can be re-invoked.
+        private static readonly MethodInfo SetupMethod =
+            AccessTools.Method(typeof(LayerSelect), "Setup");
+
         /// <summary>
         /// Same scope bracket and update as for level panels, applied to layer entries.
         /// </summary>
@@ -806,6 +810,10 @@ namespace UltraSlop.Patches
                     {
                         btn.interactable = cache.originalInteractable;
                     }
+
+                    // The cache was taken while progress read as full, so the game sets the layer
+                    // up again from the real progress.
+                    SetupMethod?.Invoke(ls, null);
                 }
                 return;
             }
